@@ -182,7 +182,7 @@ namespace AutoShopWebService {
         ItemFile.UpdateReserveFilename();
         // A template picture is copied to a freshly reserved name, so the new item never shares
         // the template's file.
-        FileWorker.CopyFile(templateItemFile, ItemFile.IsIxderaSysFile, ItemFile.Filename, false);
+        FileWorker.CopyFile(templateItemFile, ItemFile.IsWinworksSysFile, ItemFile.Filename, false);
       }
       if (String.IsNullOrEmpty(Comments)) {
         Comments = " ";

@@ -65,7 +65,7 @@ namespace AutoShopWebService
         // By default, the data directory we are running against comes from the web.config
         public static string DataPath = WebConfigurationManager.AppSettings["DataPath"];
         public static string AttachmentsPath = Path.Combine(DataPath, "Attachments");
-        public static string IxderaSysPath = Path.Combine(DataPath, @"Sys");
+        public static string WinworksSysPath = Path.Combine(DataPath, @"Sys");
         private static string _motorSD = "motorsd.ini";
         private static string _autoShop = "autoshop.ini";
         private static string _autoShopMainSectionName = "Ixdera AutoShop";

@@ -13,7 +13,7 @@ namespace AutoShopWebService
         /// Null and empty count as equal to each other. A null b with a non-empty a throws when
         /// case is ignored.
         /// </summary>
-        public static bool Comp(string a, string b, bool ignoreCase = true)
+        public static bool Comp(this string a, string b, bool ignoreCase = true)
         {
             if (string.IsNullOrEmpty(a)) return string.IsNullOrEmpty(b);
             if (ignoreCase)
@@ -119,7 +119,7 @@ namespace AutoShopWebService
         /// <summary>
         /// Both 12/30/1899 and 12/1/1899 are treated as unset placeholder dates, like null.
         /// </summary>
-        public static bool IsDateSet(DateTime? date)
+        public static bool IsDateSet(this DateTime? date)
         {
             return date.HasValue && date.Value != DateTime.ParseExact("12/30/1899 12:00:00 AM", "M/d/yyyy h:m:ss tt", System.Globalization.CultureInfo.InvariantCulture) && date.Value != DateTime.ParseExact("12/1/1899 12:00:00 AM", "M/d/yyyy h:m:ss tt", System.Globalization.CultureInfo.InvariantCulture);
         }

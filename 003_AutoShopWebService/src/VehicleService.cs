@@ -131,7 +131,7 @@ namespace AutoShopWebService
         public int AllowVinDecode()
         {
             Session session = Session.Validate();
-            return ServerService.ShouldAllowCarfax();
+            return (int)ServerService.ShouldAllowCarfax();
         }
 
         [WebInvoke(Method = "POST",

@@ -1,0 +1,290 @@
+// Stand-in for System.Data.OleDb with the Jet/ACE provider, which cannot be had here: each Access
+// database is a SQLite file at the same path, opened through Mono.Data.Sqlite. Only the classes and
+// members the code calls are here. The connection string's DATA SOURCE is used; Provider, password
+// and Mode are ignored. Jet's SQL is turned into SQLite's (TOP n, 'text' + column, LEFT), ? parameters
+// bind by position, date text is bound as a date, and columns keep Jet's names and types.
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Mono.Data.Sqlite;
+
+namespace System.Data.OleDb
+{
+    public class OleDbConnection : IDisposable
+    {
+        internal SqliteConnection Inner;
+        private readonly string dataSource;
+
+        public OleDbConnection(string connectionString)
+        {
+            Match m = Regex.Match(connectionString, @"DATA SOURCE=([^;]*)", RegexOptions.IgnoreCase);
+            dataSource = m.Success ? m.Groups[1].Value.Trim() : "";
+        }
+
+        public ConnectionState State
+        {
+            get { return Inner == null ? ConnectionState.Closed : Inner.State; }
+        }
+
+        public void Open()
+        {
+            if (!File.Exists(dataSource))
+                throw new OleDbException("Could not find file '" + dataSource + "'.");
+            Inner = new SqliteConnection("Data Source=" + dataSource + ";FailIfMissing=True");
+            Inner.Open();
+        }
+
+        public OleDbTransaction BeginTransaction()
+        {
+            return new OleDbTransaction(this, Inner.BeginTransaction());
+        }
+
+        public void Close()
+        {
+            if (Inner != null)
+                Inner.Dispose();
+            Inner = null;
+        }
+
+        public void Dispose()
+        {
+            Close();
+        }
+    }
+
+    public class OleDbTransaction : IDisposable
+    {
+        internal SqliteTransaction Inner;
+
+        internal OleDbTransaction(OleDbConnection connection, SqliteTransaction inner)
+        {
+            Connection = connection;
+            Inner = inner;
+        }
+
+        /// <summary>Null once the transaction is committed or rolled back, as with Jet.</summary>
+        public OleDbConnection Connection { get; private set; }
+
+        public void Commit()
+        {
+            Inner.Commit();
+            Connection = null;
+        }
+
+        public void Rollback()
+        {
+            Inner.Rollback();
+            Connection = null;
+        }
+
+        public void Dispose()
+        {
+            if (Connection != null)
+                Rollback();
+        }
+    }
+
+    public class OleDbException : Exception
+    {
+        public OleDbException(string message, Exception inner = null) : base(message, inner) { }
+    }
+
+    public class OleDbParameter
+    {
+        public string ParameterName { get; set; }
+        public object Value { get; set; }
+    }
+
+    public class OleDbParameterCollection : List<OleDbParameter>
+    {
+        public OleDbParameter AddWithValue(string parameterName, object value)
+        {
+            OleDbParameter parameter = new OleDbParameter { ParameterName = parameterName, Value = value };
+            Add(parameter);
+            return parameter;
+        }
+    }
+
+    public class OleDbCommand : IDisposable
+    {
+        private static readonly Regex DateText = new Regex(@"^(\d{1,2}/\d{1,2}/\d{4}( \d{1,2}:\d{2}(:\d{2})?( [AP]M)?)?|\d{1,2}:\d{2}:\d{2} [AP]M)$");
+
+        public OleDbCommand() : this(null, null, null) { }
+        public OleDbCommand(string commandText) : this(commandText, null, null) { }
+        public OleDbCommand(string commandText, OleDbConnection connection) : this(commandText, connection, null) { }
+
+        public OleDbCommand(string commandText, OleDbConnection connection, OleDbTransaction transaction)
+        {
+            CommandText = commandText;
+            Connection = connection;
+            Transaction = transaction;
+            CommandType = CommandType.Text;
+            Parameters = new OleDbParameterCollection();
+        }
+
+        public string CommandText { get; set; }
+        public CommandType CommandType { get; set; }
+        public OleDbConnection Connection { get; set; }
+        public OleDbTransaction Transaction { get; set; }
+        public OleDbParameterCollection Parameters { get; private set; }
+
+        public OleDbDataReader ExecuteReader()
+        {
+            return ExecuteReader(CommandBehavior.Default);
+        }
+
+        public OleDbDataReader ExecuteReader(CommandBehavior behavior)
+        {
+            string sql = CommandType == CommandType.TableDirect ? "SELECT * FROM [" + CommandText + "]" : CommandText;
+            SqliteCommand command = Build(sql);
+            try
+            {
+                return new OleDbDataReader(command.ExecuteReader(behavior), sql);
+            }
+            catch (SqliteException ex)
+            {
+                throw new OleDbException(ex.Message, ex);
+            }
+        }
+
+        public int ExecuteNonQuery()
+        {
+            using (SqliteCommand command = Build(CommandText))
+            {
+                try { return command.ExecuteNonQuery(); }
+                catch (SqliteException ex) { throw new OleDbException(ex.Message, ex); }
+            }
+        }
+
+        public object ExecuteScalar()
+        {
+            using (OleDbDataReader reader = ExecuteReader())
+                return reader.Read() ? reader[0] : null;
+        }
+
+        private SqliteCommand Build(string sql)
+        {
+            if (Connection == null || Connection.Inner == null)
+                throw new InvalidOperationException("ExecuteReader requires an open and available Connection.");
+            SqliteCommand command = new SqliteCommand(ToSqlite(sql), Connection.Inner);
+            if (Transaction != null)
+                command.Transaction = Transaction.Inner;
+            foreach (OleDbParameter parameter in Parameters)
+                command.Parameters.Add(new SqliteParameter { Value = ToSqliteValue(parameter.Value) });
+            return command;
+        }
+
+        /// <summary>Jet's dialect as SQLite takes it: TOP n becomes LIMIT n, text + text becomes ||, LEFT becomes substr.</summary>
+        internal static string ToSqlite(string sql)
+        {
+            sql = sql.Trim().TrimEnd(';');
+            Match top = Regex.Match(sql, @"^SELECT\s+(DISTINCT\s+)?TOP\s+(\d+)\s+", RegexOptions.IgnoreCase);
+            if (top.Success)
+                sql = "SELECT " + top.Groups[1].Value + sql.Substring(top.Length) + " LIMIT " + top.Groups[2].Value;
+            sql = Regex.Replace(sql, @"('[^']*')\s*\+", "$1 ||");
+            sql = Regex.Replace(sql, @"\+\s*('[^']*')", "|| $1");
+            return Regex.Replace(sql, @"\bLEFT\s*\(([^,()]+),", "substr($1,1,", RegexOptions.IgnoreCase);
+        }
+
+        private static object ToSqliteValue(object value)
+        {
+            string text = value as string;
+            DateTime date;
+            if (text != null && DateText.IsMatch(text.Trim()))
+            {
+                if (DateTime.TryParse(text, CultureInfo.CurrentCulture, DateTimeStyles.NoCurrentDateDefault, out date)
+                    || DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.NoCurrentDateDefault, out date))
+                    return date.Year == 1 ? new DateTime(1899, 12, 30) + date.TimeOfDay : date;
+            }
+            return value ?? DBNull.Value;
+        }
+
+        public void Dispose() { }
+    }
+
+    public class OleDbDataReader : IDisposable
+    {
+        private readonly SqliteDataReader inner;
+        private readonly string[] names;
+
+        internal OleDbDataReader(SqliteDataReader inner, string sql)
+        {
+            this.inner = inner;
+            names = Enumerable.Range(0, inner.FieldCount).Select(i => inner.GetName(i)).ToArray();
+            string[] selected = SelectList(sql);
+            for (int i = 0; i < names.Length; i++)
+            {
+                // Jet names a column "alias.Column" where two selected columns share a name.
+                if (names.Count(n => string.Equals(n, names[i], StringComparison.OrdinalIgnoreCase)) > 1 && selected != null && i < selected.Length)
+                    names[i] = selected[i];
+            }
+        }
+
+        private static string[] SelectList(string sql)
+        {
+            Match m = Regex.Match(sql, @"^\s*SELECT\s+(DISTINCT\s+)?(TOP\s+\d+\s+)?(.*?)\s+FROM\s", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            if (!m.Success)
+                return null;
+            return m.Groups[3].Value.Split(',').Select(s => s.Trim()).ToArray();
+        }
+
+        public int FieldCount
+        {
+            get { return names.Length; }
+        }
+
+        public string GetName(int i)
+        {
+            return names[i];
+        }
+
+        public bool Read()
+        {
+            return inner.Read();
+        }
+
+        public object this[int i]
+        {
+            get
+            {
+                object value = inner.GetValue(i);
+                if (value is long && (long)value <= int.MaxValue && (long)value >= int.MinValue)
+                    return (int)(long)value;
+                return value;
+            }
+        }
+
+        public object this[string name]
+        {
+            get
+            {
+                int i = Array.FindIndex(names, n => string.Equals(n, name, StringComparison.OrdinalIgnoreCase));
+                if (i < 0)
+                    throw new IndexOutOfRangeException(name);
+                return this[i];
+            }
+        }
+
+        public string GetString(int i)
+        {
+            return (string)this[i];
+        }
+
+        public DataTable GetSchemaTable()
+        {
+            return inner.GetSchemaTable();
+        }
+
+        public void Close()
+        {
+            inner.Dispose();
+        }
+
+        public void Dispose()
+        {
+            Close();
+        }
+    }
+}

@@ -1,0 +1,53 @@
+// Stand-in for WindowsAPICodePack's ShellFile thumbnail (Windows shell only): the image file
+// itself, scaled down with System.Drawing to the shell's default thumbnail size.
+using System.Drawing;
+
+namespace Microsoft.WindowsAPICodePack.Shell
+{
+    public class ShellFile
+    {
+        private readonly string path;
+
+        private ShellFile(string path)
+        {
+            this.path = path;
+        }
+
+        public static ShellFile FromFilePath(string path)
+        {
+            return new ShellFile(path);
+        }
+
+        public ShellThumbnail Thumbnail
+        {
+            get { return new ShellThumbnail(path); }
+        }
+    }
+
+    public class ShellThumbnail
+    {
+        private const int Size = 256;
+        private readonly string path;
+
+        internal ShellThumbnail(string path)
+        {
+            this.path = path;
+        }
+
+        public Bitmap Bitmap
+        {
+            get
+            {
+                using (Image image = Image.FromFile(path))
+                {
+                    double scale = System.Math.Min(1.0, (double)Size / System.Math.Max(image.Width, image.Height));
+                    return new Bitmap(image, System.Math.Max(1, (int)(image.Width * scale)), System.Math.Max(1, (int)(image.Height * scale)));
+                }
+            }
+        }
+    }
+}
+
+namespace Microsoft.WindowsAPICodePack.Shell.PropertySystem
+{
+}
