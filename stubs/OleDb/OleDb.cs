@@ -212,12 +212,15 @@ namespace System.Data.OleDb
         internal OleDbDataReader(SqliteDataReader inner, string sql)
         {
             this.inner = inner;
-            names = Enumerable.Range(0, inner.FieldCount).Select(i => inner.GetName(i)).ToArray();
+            string[] plain = Enumerable.Range(0, inner.FieldCount).Select(i => inner.GetName(i)).ToArray();
             string[] selected = SelectList(sql);
+            names = (string[])plain.Clone();
             for (int i = 0; i < names.Length; i++)
             {
-                // Jet names a column "alias.Column" where two selected columns share a name.
-                if (names.Count(n => string.Equals(n, names[i], StringComparison.OrdinalIgnoreCase)) > 1 && selected != null && i < selected.Length)
+                // Jet names a column "alias.Column" where two selected columns share a name and
+                // the select list gives it no name of its own.
+                if (plain.Count(n => string.Equals(n, plain[i], StringComparison.OrdinalIgnoreCase)) > 1 && selected != null
+                    && i < selected.Length && Regex.IsMatch(selected[i], @"^\w+\.\w+$"))
                     names[i] = selected[i];
             }
         }
