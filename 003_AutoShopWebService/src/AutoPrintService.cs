@@ -14,7 +14,8 @@ namespace AutoShopWebService
                     UriTemplate = "processwo")]
         public int ProcessWO(string woNumber, string cmd, string emailAddress, string emailText)
         {
-            throw new NotSupportedException("Work order printing is not supported by this service.");
+            Session.Validate();
+            return AutoPrinter.WriteCmdFile(woNumber, true, cmd, emailAddress, emailText);
         }
 
         [WebInvoke(Method = "POST",
@@ -23,7 +24,8 @@ namespace AutoShopWebService
                     UriTemplate = "processinspection")]
         public int ProcessInspection(string woNumber, string cmd, int inspectionNumber, string emailAddress, string emailText)
         {
-            throw new NotSupportedException("Inspection printing is not supported by this service.");
+            Session.Validate();
+            return AutoPrinter.WriteCmdFile(woNumber, false, cmd, emailAddress, emailText, inspectionNumber);
         }
 
         [WebInvoke(Method = "POST",
@@ -32,7 +34,8 @@ namespace AutoShopWebService
                     UriTemplate = "checkstatus")]
         public string CheckStatus(string woNumber)
         {
-            throw new NotSupportedException("Print status is not supported by this service.");
+            Session.Validate();
+            return AutoPrinter.CheckStatus(woNumber);
         }
     } // end class
 } // end namespace
