@@ -29,7 +29,18 @@ namespace BackEnd.Tests
             Sql("AutoShop", "INSERT INTO Customer (CustID, Name, HomePhone, Type, City, State, ZipCode) VALUES ('SMIT001', 'Smith', '555-0100', 'R', 'Springfield', 'IL', '62701');" +
                 "INSERT INTO Automobile (AutoID, CustID, AutoVIN, AutoLicPlate, AutoMake, AutoModel, AutoYear, AutoLastIn, AutoMileage, ProdDate, State, ProfileType, Recommendations) " +
                 "VALUES ('SMIT002', 'SMIT001', '1FTVIN0000000001', 'ABC123', 'Ford', 'Focus', '15', '2026-01-05 00:00:00', '42000', '2015-03-01 00:00:00', 'IL', '1', 'Check brakes');" +
-                "INSERT INTO Attachments (DateAdded, [Description], Reference, AttachType, UserId, FileName) VALUES ('2026-01-05 10:00:00', 'Front', 'AUSMIT002', 'JPG', '111-11-1111', 'front.jpg')");
+                "INSERT INTO Attachments (DateAdded, [Description], Reference, AttachType, UserId, FileName) VALUES ('2026-01-05 10:00:00', 'Front', 'AUSMIT002', 'JPG', '111-11-1111', 'front.jpg');" +
+                "INSERT INTO Services (ServiceNo, ServiceDesc) VALUES (12, 'Oil change');" +
+                "INSERT INTO History (AutoID, ServiceNo, DueDate) VALUES ('SMIT002', 12, '2026-01-01 00:00:00')");
+            Sql("ShopData", "INSERT INTO Departments (DeptID, DeptName, Status, DefaultDept) VALUES (1, 'Service', 'Active', 1), (2, 'Body', 'Active', 0), (3, 'Old', 'Inactive', 0);" +
+                "INSERT INTO Supplier (SuppID, SupplierName, City, State, Zip, Phone, Contact) VALUES ('NAPA001', 'Napa', 'Springfield', 'IL', '62701', '555-0200', 'Ned');" +
+                "INSERT INTO Inventory (InvPartNo, InvPartDesc, InvBrand, InvCondition, InvAvgCost, InvPrice, InvPriceW, InvStock, SuppID, HazWaste, Taxable, InvSuggList, DeptID) " +
+                "VALUES ('OF-100', 'Oil filter', 'Fram', 'New', 3.5, 9.95, 7.5, 10, 'NAPA001', 0, 1, 0, 1);" +
+                "INSERT INTO Tasks (TaskID, TaskDescription, ServiceNo, DetailedDesc, EstHours, Rate, LaborTaxable, PartGroup, FlatRate, VendID) VALUES (1, 'Oil change', 12, 'Drain and fill', 0.5, 95, 0, '', 0, 'STDTASK');" +
+                "INSERT INTO Tasks (TaskID, TaskDescription, ServiceNo, DetailedDesc, EstHours, Rate, LaborTaxable, VendID) VALUES (2, 'Alignment', 0, 'Four wheel', 40, 60, 0, 'NAPA001')");
+            Sql("vehicles.dat", "INSERT INTO Vehicles_List (VTYPE, [YEAR], MAKE, MODEL) VALUES (0, '2015', 'Ford', 'Focus'), (0, '2015', 'Ford', 'Fiesta'), (0, '2016', 'Honda', 'Civic'), (1, '2015', 'Yamaha', 'R1')");
+            Sql("locality.mdb", "INSERT INTO ZipCodes (Zip, City, State) VALUES ('62701', 'Springfield', 'IL'), ('62701', 'Capital City', 'IL')");
+            File.WriteAllText(Path.Combine(FullPath, "autotext.asd"), "OILChange oil and filter\r\nBRKInspect brakes\r\n");
         }
 
         private static string FindRoot()
@@ -54,7 +65,7 @@ namespace BackEnd.Tests
 
         public static void Sql(string database, string sql)
         {
-            using (SqliteConnection conn = new SqliteConnection("Data Source=" + Path.Combine(FullPath, database + ".mdb")))
+            using (SqliteConnection conn = new SqliteConnection("Data Source=" + Path.Combine(FullPath, database.Contains(".") ? database : database + ".mdb")))
             {
                 conn.Open();
                 using (SqliteCommand cmd = new SqliteCommand(sql, conn))
@@ -70,6 +81,12 @@ namespace BackEnd.Tests
                 using (SqliteCommand cmd = new SqliteCommand(sql, conn))
                     return cmd.ExecuteScalar();
             }
+        }
+
+        /// <summary>An object as the host reads it from a request's JSON.</summary>
+        public static T Json<T>(string json)
+        {
+            return (T)new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(T)).ReadObject(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(json)));
         }
 
         /// <summary>The request headers of a device, as the host hands them to the service.</summary>
