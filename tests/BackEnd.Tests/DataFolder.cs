@@ -84,9 +84,9 @@ namespace BackEnd.Tests
         }
 
         /// <summary>An object as the host reads it from a request's JSON.</summary>
-        public static T Json<T>(string json)
+        public static T Json<T>(string json, params Type[] knownTypes)
         {
-            return (T)new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(T)).ReadObject(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(json)));
+            return (T)new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(T), knownTypes).ReadObject(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(json)));
         }
 
         /// <summary>The request headers of a device, as the host hands them to the service.</summary>

@@ -16,11 +16,12 @@ namespace BackEnd.Tests
         [Fact]
         public void NextNumbersFollowTheHighestOrderTakenByTopAndOrderBy()
         {
-            DataFolder.Sql("W_Orders", "INSERT INTO Orders (OrderNumber, Status) VALUES ('000004500', '1'), ('000004499', '1'), ('/00000007', '0')");
             WorkOrderDBWorker worker = new WorkOrderDBWorker();
+            int highest = int.Parse(worker.GetNextWorkOrderNumber(true)) + 1000;
+            DataFolder.Sql("W_Orders", "INSERT INTO Orders (OrderNumber, Status) VALUES ('" + highest.ToString("D9") + "', '1'), ('" + (highest - 1).ToString("D9") + "', '1'), ('/00000007', '0'), ('/00000005', '0')");
 
             Assert.Equal("/00000008", worker.GetNextWorkOrderNumber(false));
-            Assert.Equal("000004501", worker.GetNextWorkOrderNumber(true));
+            Assert.Equal((highest + 1).ToString("D9"), worker.GetNextWorkOrderNumber(true));
         }
 
         [Fact]

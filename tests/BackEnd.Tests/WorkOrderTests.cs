@@ -1,0 +1,135 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.ServiceModel.Web;
+using AutoShopWebService;
+using Xunit;
+
+namespace BackEnd.Tests
+{
+    [Collection("Data")]
+    public class WorkOrderTests
+    {
+        private readonly WorkOrderService service = new WorkOrderService();
+        private static readonly Type[] Known = { typeof(Task), typeof(Sublet) };
+
+        private const string TaskJson = "{\"__type\":\"Task:#AutoShopWebService\",\"Name\":\"Brakes\",\"JobId\":1,\"DetailedDesc\":\"Pads\",\"LaborTaxable\":\"0\",\"LaborHours\":\"1.5\",\"LaborRate\":\"95\",\"PartGroup\":\"\"," +
+            "\"Parts\":[{\"PartNumber\":\"OF-100\",\"Description\":\"Oil filter\",\"Cost\":\"3.5\",\"Price\":\"9.95\",\"Qty\":\"2\",\"PartCondition\":\"New\",\"PartBrand\":\"Fram\",\"Taxable\":true,\"SuppID\":\"NAPA001\",\"DeptID\":1}]}";
+        private const string SubletJson = "{\"__type\":\"Sublet:#AutoShopWebService\",\"Name\":\"Alignment\",\"JobId\":2,\"Price\":60,\"Cost\":40,\"SuppID\":\"NAPA001\",\"LaborTaxable\":\"N\"}";
+
+        private static WorkOrder Order(string woNumber, int mobileInt, params string[] jobs)
+        {
+            return DataFolder.Json<WorkOrder>("{\"WONumber\":\"" + woNumber + "\",\"MobileInt\":" + mobileInt + ",\"Status\":1,\"RepairInstructions\":\"Squeal\",\"Jobs\":[" + string.Join(",", jobs) + "]}", Known);
+        }
+
+        private static Vehicle NewVehicle(string plate, string customer)
+        {
+            return DataFolder.Json<Vehicle>("{\"VehicleId\":\"0000000\",\"LicPlate\":\"" + plate + "\",\"Year\":\"2015\",\"Make\":\"Ford\",\"Model\":\"Focus\",\"Odometer\":\"1200\"," +
+                "\"Customer\":{\"CustomerId\":\"0000000\",\"Name\":\"" + customer + "\",\"Phone\":\"555-0500\",\"PriceType\":\"R\",\"City\":\"Springfield\",\"State\":\"IL\",\"Zip\":\"62701\"}}");
+        }
+
+        [Fact]
+        public void NewOrderWithNewVehicleAndCustomerIsSavedAndReadBackLocked()
+        {
+            DataFolder.SignIn(duid: "wo-device-1");
+            double stock = Convert.ToDouble(DataFolder.Scalar("ShopData", "SELECT InvStock FROM Inventory WHERE InvPartNo = 'OF-100'"));
+            Vehicle vehicle = NewVehicle("WO1", "Brown");
+            string[] ids = service.SaveWorkOrderV2(Order("-1", 1, TaskJson, SubletJson), vehicle).Split(Globals.IdDelimiter);
+
+            Assert.Equal("WO1X001", ids[1]);
+            Assert.Equal("BROW001", ids[2]);
+            WorkOrder saved = service.GetWorkOrder(ids[0]);
+            Task task = saved.Jobs.OfType<Task>().Single();
+            Assert.Equal("Brakes", task.Name);
+            Assert.Equal("OF-100", task.Parts.Single().PartNumber);
+            Assert.Equal("Alignment", saved.Jobs.OfType<Sublet>().Single().Name);
+            Assert.Equal(1, saved.LockedStatus);
+            Assert.Equal(stock - 2, Convert.ToDouble(DataFolder.Scalar("ShopData", "SELECT InvStock FROM Inventory WHERE InvPartNo = 'OF-100'")));
+            // The same upload again answers the number already given to it.
+            Assert.Equal(ids[0], service.SaveWorkOrder(Order("-1", 1, TaskJson), vehicle));
+        }
+
+        [Fact]
+        public void ExistingOrderSavesChangedJobs()
+        {
+            DataFolder.SignIn(duid: "wo-device-2");
+            string woNumber = service.SaveWorkOrder(Order("-1", 1, TaskJson, SubletJson), NewVehicle("WO2", "Green"));
+            WorkOrder loaded = service.GetWorkOrder(woNumber);
+
+            string changedTask = TaskJson.Replace("\"LaborHours\":\"1.5\"", "\"LaborHours\":\"2\"");
+            string added = TaskJson.Replace("\"JobId\":1", "\"JobId\":9").Replace("Brakes", "Rotate tires").Replace(",\"Parts\":[{", ",\"X\":[{");
+            Assert.Equal(woNumber, service.SaveWorkOrder(Order(woNumber, 2, changedTask, added), service.GetWorkOrderWithVehicle(woNumber)[1] as Vehicle));
+
+            WorkOrder saved = service.GetWorkOrder(woNumber);
+            Assert.Equal(new[] { "Brakes", "Rotate tires" }, saved.Jobs.Select(j => j.Name));
+            Assert.Equal("2", ((Task)saved.Jobs[0]).LaborHours);
+            Assert.Equal(0m, saved.Total);
+        }
+
+        [Fact]
+        public void OrderWithVehicleAndItsFaults()
+        {
+            DataFolder.SignIn(duid: "wo-device-3");
+            string woNumber = service.SaveWorkOrder(Order("-1", 1, TaskJson), NewVehicle("WO3", "White"));
+
+            var both = service.GetWorkOrderWithVehicle(woNumber.TrimStart('0'));
+            Assert.Equal(woNumber, ((WorkOrder)both[0]).WONumber);
+            Assert.Equal("White", ((Vehicle)both[1]).Customer.Name);
+
+            Func<string, HttpStatusCode> fault = wo => Assert.Throws<WebFaultException<WinMobileFault>>(() => service.GetWorkOrderWithVehicle(wo)).StatusCode;
+            Assert.Equal(HttpStatusCode.Forbidden, fault("777777777"));
+            DataFolder.Sql("W_Orders", "INSERT INTO Orders (OrderNumber, AutoID, Status) VALUES ('000009001', '0000000', '1'), ('000009002', 'GONE001', '1')");
+            Assert.Equal(HttpStatusCode.Forbidden, fault("9001"));
+            Assert.Equal(HttpStatusCode.Forbidden, fault("9002"));
+            Assert.Null(service.GetWorkOrder("777777777"));
+        }
+
+        [Fact]
+        public void OpenOrderListSummarisesEachOrder()
+        {
+            DataFolder.SignIn(duid: "wo-device-4");
+            string woNumber = service.SaveWorkOrder(Order("-1", 1, TaskJson), NewVehicle("WO4", "Black"));
+
+            WorkOrderSummary summary = service.GetOpenWorkOrderList(new WOListOptions()).Single(s => s.WONumber == woNumber);
+            Assert.Equal("Black", summary.CustomerName);
+            Assert.Equal("15 FORD FOCUS", summary.VehicleDescription);
+        }
+
+        [Fact]
+        public void LockIsSeenOverriddenAndReleasedByAnotherDevice()
+        {
+            DataFolder.SignIn(duid: "lock-a");
+            string woNumber = service.SaveWorkOrder(Order("-1", 1, TaskJson), NewVehicle("WO5", "Gray"));
+            service.GetWorkOrder(woNumber);
+
+            DataFolder.SignIn(duid: "lock-b");
+            Assert.Equal(2, service.GetWorkOrder(woNumber).LockedStatus);
+            service.OverwriteWorkOrderLock(woNumber);
+            Assert.Equal(1, service.GetWorkOrder(woNumber).LockedStatus);
+
+            DataFolder.SignIn(duid: "lock-a");
+            Assert.Equal(HttpStatusCode.Conflict, Assert.Throws<WebFaultException<WinMobileFault>>(() => service.SaveWorkOrder(Order(woNumber, 2, TaskJson), null)).StatusCode);
+
+            DataFolder.SignIn(duid: "lock-b");
+            service.ReleaseWorkOrderLock(woNumber);
+            DataFolder.SignIn(duid: "lock-a");
+            Assert.Equal(1, service.GetWorkOrder(woNumber).LockedStatus);
+        }
+
+        [Fact]
+        public void StandardTasksSubletsAndEarlierJobsOfTheVehicle()
+        {
+            DataFolder.SignIn(duid: "wo-device-6");
+            Task oil = (Task)Assert.Single(service.GetStandardTasks("oil", "R"));
+            Assert.Equal("Drain and fill", oil.DetailedDesc);
+            Sublet alignment = (Sublet)Assert.Single(service.GetStandardSublets("align"));
+            Assert.Equal("Napa", alignment.LinkedVendor.Name);
+
+            string[] ids = service.SaveWorkOrderV2(Order("-1", 1, TaskJson, SubletJson), NewVehicle("WO6", "Blue")).Split(Globals.IdDelimiter);
+            Assert.Equal("Brakes", Assert.Single(service.GetWOEstJobs(ids[1], null)).Name);
+            Assert.Equal("Alignment", Assert.Single(service.GetWOEstJobs(ids[1], "Sublet")).Name);
+            Assert.Empty(service.GetWOEstJobs("0000000", "Task"));
+        }
+    }
+}
