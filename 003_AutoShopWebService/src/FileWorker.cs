@@ -108,6 +108,8 @@ namespace AutoShopWebService
         }
         internal static void Delete(string filename, bool isWinworksSysFile)
         {
+            // An item without a file has an empty name: there is nothing to delete.
+            if (String.IsNullOrEmpty(filename)) return;
             string path = isWinworksSysFile ? Globals.WinworksSysPath : Globals.AttachmentsPath;
             string filePath = CombineWithinFolder(path, filename);
             // Deleting a missing file is not an error; the call is idempotent.

@@ -14,13 +14,21 @@ namespace System.Data.OleDb
 {
     public class OleDbConnection : IDisposable
     {
+        /// <summary>
+        /// Jet lets connections of one process to one file work beside a connection's open
+        /// transaction; here the connections that one thread opens to one file share a SQLite
+        /// connection, so they do not lock each other out.
+        /// </summary>
+        [ThreadStatic]
+        private static Dictionary<string, KeyValuePair<SqliteConnection, int>> shared;
+
         internal SqliteConnection Inner;
         private readonly string dataSource;
 
         public OleDbConnection(string connectionString)
         {
             Match m = Regex.Match(connectionString, @"DATA SOURCE=([^;]*)", RegexOptions.IgnoreCase);
-            dataSource = m.Success ? m.Groups[1].Value.Trim() : "";
+            dataSource = m.Success ? Path.GetFullPath(m.Groups[1].Value.Trim()) : "";
         }
 
         public ConnectionState State
@@ -32,8 +40,16 @@ namespace System.Data.OleDb
         {
             if (!File.Exists(dataSource))
                 throw new OleDbException("Could not find file '" + dataSource + "'.");
-            Inner = new SqliteConnection("Data Source=" + dataSource + ";FailIfMissing=True");
-            Inner.Open();
+            if (shared == null)
+                shared = new Dictionary<string, KeyValuePair<SqliteConnection, int>>();
+            KeyValuePair<SqliteConnection, int> entry;
+            if (!shared.TryGetValue(dataSource, out entry))
+            {
+                entry = new KeyValuePair<SqliteConnection, int>(new SqliteConnection("Data Source=" + dataSource + ";FailIfMissing=True"), 0);
+                entry.Key.Open();
+            }
+            shared[dataSource] = new KeyValuePair<SqliteConnection, int>(entry.Key, entry.Value + 1);
+            Inner = entry.Key;
         }
 
         public OleDbTransaction BeginTransaction()
@@ -43,8 +59,16 @@ namespace System.Data.OleDb
 
         public void Close()
         {
-            if (Inner != null)
+            if (Inner == null)
+                return;
+            KeyValuePair<SqliteConnection, int> entry = shared[dataSource];
+            if (entry.Value > 1)
+                shared[dataSource] = new KeyValuePair<SqliteConnection, int>(entry.Key, entry.Value - 1);
+            else
+            {
+                shared.Remove(dataSource);
                 Inner.Dispose();
+            }
             Inner = null;
         }
 

@@ -38,6 +38,8 @@ namespace BackEnd.Tests
                 "VALUES ('OF-100', 'Oil filter', 'Fram', 'New', 3.5, 9.95, 7.5, 10, 'NAPA001', 0, 1, 0, 1);" +
                 "INSERT INTO Tasks (TaskID, TaskDescription, ServiceNo, DetailedDesc, EstHours, Rate, LaborTaxable, PartGroup, FlatRate, VendID) VALUES (1, 'Oil change', 12, 'Drain and fill', 0.5, 95, 0, '', 0, 'STDTASK');" +
                 "INSERT INTO Tasks (TaskID, TaskDescription, ServiceNo, DetailedDesc, EstHours, Rate, LaborTaxable, VendID) VALUES (2, 'Alignment', 0, 'Four wheel', 40, 60, 0, 'NAPA001')");
+            Sql("ShopData", "INSERT INTO Inspection (OrderNumber, InspectNo, InspectIcon, [Description], Urgency, ServiceNo, Comments, InspectPic) VALUES " +
+                "('STD01', 0, '', '', 0, 0, 'Safety check|Every visit', ''), ('STD01', 1, '', 'Brakes', 0, 12, '', ''), ('STD01', 2, '', 'Tires', 0, 0, 'Tread depth', '')");
             Sql("vehicles.dat", "INSERT INTO Vehicles_List (VTYPE, [YEAR], MAKE, MODEL) VALUES (0, '2015', 'Ford', 'Focus'), (0, '2015', 'Ford', 'Fiesta'), (0, '2016', 'Honda', 'Civic'), (1, '2015', 'Yamaha', 'R1')");
             Sql("locality.mdb", "INSERT INTO ZipCodes (Zip, City, State) VALUES ('62701', 'Springfield', 'IL'), ('62701', 'Capital City', 'IL')");
             File.WriteAllText(Path.Combine(FullPath, "autotext.asd"), "OILChange oil and filter\r\nBRKInspect brakes\r\n");
