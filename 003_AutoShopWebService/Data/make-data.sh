@@ -11,4 +11,5 @@ done
 rm -f "$out/MgmtData.arc" && sqlite3 "$out/MgmtData.arc" < "$here/MgmtData.sql"
 rm -f "$out/vehicles.dat" && sqlite3 "$out/vehicles.dat" < "$here/vehicles.sql"
 rm -f "$out/locality.mdb" && sqlite3 "$out/locality.mdb" < "$here/locality.sql"
+mkdir -p "$out/Attachments" "$out/Sys"
 cp "$here/autoshop.ini" "$here/DataAccess.ini" "$out/"

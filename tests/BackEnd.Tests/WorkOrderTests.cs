@@ -131,5 +131,25 @@ namespace BackEnd.Tests
             Assert.Equal("Alignment", Assert.Single(service.GetWOEstJobs(ids[1], "Sublet")).Name);
             Assert.Empty(service.GetWOEstJobs("0000000", "Task"));
         }
+
+        [Fact]
+        public void HistoryListsOpenAndArchivedOrdersAndRecommendations()
+        {
+            DataFolder.SignIn(duid: "history-1");
+            string[] ids = service.SaveWorkOrderV2(Order("-1", 1, TaskJson), NewVehicle("HIS1", "Gold")).Split(Globals.IdDelimiter);
+            DataFolder.Run("sh", "-c \"sqlite3 '" + Path.Combine(DataFolder.FullPath, "ARC2025.arc") + "' < '" + Path.Combine(DataFolder.Root, "003_AutoShopWebService", "Data", "W_Orders.sql") + "'\"");
+            DataFolder.Sql("ARC2025.arc", "INSERT INTO Orders (OrderNumber, AutoID, EstWODate, Status, Total) VALUES ('000000500', '" + ids[1] + "', '2025-06-01 08:00:00', '4', 120.5)");
+            DataFolder.Sql("MgmtData", "INSERT INTO Orders (OrderNumber, AutoID, Archive) VALUES ('000000500', '" + ids[1] + "', 'ARC2025 ')");
+            DataFolder.Sql("AutoShop", "UPDATE Automobile SET Recommendations = 'Replace wipers' WHERE AutoID = '" + ids[1] + "';" +
+                "INSERT INTO History (AutoID, ServiceNo, DueDate) VALUES ('" + ids[1] + "', 12, '2026-01-01 00:00:00'), ('" + ids[1] + "', 12, '2099-01-01 00:00:00')");
+
+            var history = new HistoryService().GetHistory(ids[1]);
+
+            Assert.Equal(new[] { ids[0], "000000500" }, history.OfType<WorkOrder>().Select(w => w.WONumber));
+            Assert.Equal("Brakes", history.OfType<WorkOrder>().First().Jobs.Single().Name);
+            Assert.Equal(120.5m, history.OfType<WorkOrder>().Last().Total);
+            Assert.Equal(new[] { "Oil change", "Replace wipers" }, history.OfType<Recommendation>().Select(r => r.Description));
+            Assert.Empty(new HistoryService().GetHistory(Globals.New7CharObjectId));
+        }
     }
 }
