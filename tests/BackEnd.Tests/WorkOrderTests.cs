@@ -137,6 +137,7 @@ namespace BackEnd.Tests
         {
             DataFolder.SignIn(duid: "history-1");
             string[] ids = service.SaveWorkOrderV2(Order("-1", 1, TaskJson), NewVehicle("HIS1", "Gold")).Split(Globals.IdDelimiter);
+            File.Delete(Path.Combine(DataFolder.FullPath, "ARC2025.arc"));
             DataFolder.Run("sh", "-c \"sqlite3 '" + Path.Combine(DataFolder.FullPath, "ARC2025.arc") + "' < '" + Path.Combine(DataFolder.Root, "003_AutoShopWebService", "Data", "W_Orders.sql") + "'\"");
             DataFolder.Sql("ARC2025.arc", "INSERT INTO Orders (OrderNumber, AutoID, EstWODate, Status, Total) VALUES ('000000500', '" + ids[1] + "', '2025-06-01 08:00:00', '4', 120.5)");
             DataFolder.Sql("MgmtData", "INSERT INTO Orders (OrderNumber, AutoID, Archive) VALUES ('000000500', '" + ids[1] + "', 'ARC2025 ')");
