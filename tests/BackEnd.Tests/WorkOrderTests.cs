@@ -51,6 +51,17 @@ namespace BackEnd.Tests
         }
 
         [Fact]
+        public void IncompleteNewVehicleIsLeftInPremiumWithTheCustomersEmail()
+        {
+            DataFolder.SignIn(duid: "wo-device-7");
+            Vehicle vehicle = DataFolder.Json<Vehicle>("{\"VehicleId\":\"0000000\",\"Vin\":\"1HGVIN77\",\"Make\":\"Honda\",\"Odometer\":\"5\"," +
+                "\"Customer\":{\"CustomerId\":\"0000000\",\"Name\":\"Walk In\",\"Email\":\"walk@in.example\",\"PriceType\":\"R\"}}");
+            string woNumber = service.SaveWorkOrder(Order("-1", 1, TaskJson), vehicle);
+
+            Assert.Equal("walk@in.example", DataFolder.Scalar("Premium", "SELECT CustEmail FROM Autos WHERE WONumber = '" + woNumber + "' AND VIN = '1HGVIN77'"));
+        }
+
+        [Fact]
         public void ExistingOrderSavesChangedJobs()
         {
             DataFolder.SignIn(duid: "wo-device-2");
