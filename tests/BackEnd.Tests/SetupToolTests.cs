@@ -125,18 +125,23 @@ namespace BackEnd.Tests
             proxy.Start();
             new Thread(() =>
             {
-                while (true)
+                // Ends when the proxy is stopped.
+                try
                 {
-                    using (TcpClient client = proxy.AcceptTcpClient())
-                    using (NetworkStream stream = client.GetStream())
+                    while (true)
                     {
-                        string file = Path.Combine(served, (new StreamReader(stream).ReadLine() ?? "").Split(' ')[1].Split('/').Last());
-                        byte[] body = File.Exists(file) ? File.ReadAllBytes(file) : new byte[0];
-                        byte[] head = Encoding.ASCII.GetBytes((File.Exists(file) ? "HTTP/1.1 200 OK" : "HTTP/1.1 404 Not Found") + "\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
-                        stream.Write(head, 0, head.Length);
-                        stream.Write(body, 0, body.Length);
+                        using (TcpClient client = proxy.AcceptTcpClient())
+                        using (NetworkStream stream = client.GetStream())
+                        {
+                            string file = Path.Combine(served, (new StreamReader(stream).ReadLine() ?? "").Split(' ')[1].Split('/').Last());
+                            byte[] body = File.Exists(file) ? File.ReadAllBytes(file) : new byte[0];
+                            byte[] head = Encoding.ASCII.GetBytes((File.Exists(file) ? "HTTP/1.1 200 OK" : "HTTP/1.1 404 Not Found") + "\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
+                            stream.Write(head, 0, head.Length);
+                            stream.Write(body, 0, body.Length);
+                        }
                     }
                 }
+                catch (SocketException) { }
             }) { IsBackground = true }.Start();
             string update = "http_proxy=http://127.0.0.1:" + ((IPEndPoint)proxy.LocalEndpoint).Port + " mono \"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DalroVik.exe") + "\" update";
 
