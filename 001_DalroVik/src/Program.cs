@@ -36,7 +36,6 @@ namespace DalroVik
                     Console.WriteLine("Port " + port + (usesCert ? " uses" : " does not use") + " the certificate.");
                     return usesCert ? 0 : 1;
             }
-            Console.WriteLine("Usage: DalroVik [update | test [path] | setpath <path> | mobileserver | sslcheck]");
             return 1;
         }
     }
