@@ -254,10 +254,8 @@ namespace WebHost
             }
             else if (method.ReturnType == typeof(void))
                 Site.Reply(context.Response, 200, "application/json", new byte[0]);
-            else if (json)
-                Site.Reply(context.Response, 200, "application/json; charset=utf-8", ToJson(method.ReturnType, result));
             else
-                Site.Reply(context.Response, 200, "application/xml; charset=utf-8", ToXml(method.ReturnType, result));
+                Reply(context.Response, 200, method.ReturnType, result, json);
         }
 
         /// <summary>
@@ -343,18 +341,15 @@ namespace WebHost
             return new DataContractJsonSerializer(type, knownTypes).ReadObject(new MemoryStream(json));
         }
 
-        private byte[] ToJson(Type type, object value)
+        /// <summary>The value as JSON where the operation answers JSON, as WCF's default XML otherwise.</summary>
+        private void Reply(HttpListenerResponse response, int status, Type type, object value, bool json)
         {
             MemoryStream buffer = new MemoryStream();
-            new DataContractJsonSerializer(type, knownTypes).WriteObject(buffer, value);
-            return buffer.ToArray();
-        }
-
-        private byte[] ToXml(Type type, object value)
-        {
-            MemoryStream buffer = new MemoryStream();
-            new DataContractSerializer(type, knownTypes).WriteObject(buffer, value);
-            return buffer.ToArray();
+            if (json)
+                new DataContractJsonSerializer(type, knownTypes).WriteObject(buffer, value);
+            else
+                new DataContractSerializer(type, knownTypes).WriteObject(buffer, value);
+            Site.Reply(response, status, json ? "application/json; charset=utf-8" : "application/xml; charset=utf-8", buffer.ToArray());
         }
 
         /// <summary>
@@ -369,10 +364,7 @@ namespace WebHost
                 int status = (int)errorType.GetProperty("StatusCode").GetValue(error, null);
                 object detail = errorType.GetProperty("Detail").GetValue(error, null);
                 Type detailType = errorType.GetGenericArguments()[0];
-                if (json)
-                    Site.Reply(response, status, "application/json; charset=utf-8", ToJson(detailType, detail));
-                else
-                    Site.Reply(response, status, "application/xml; charset=utf-8", ToXml(detailType, detail));
+                Reply(response, status, detailType, detail, json);
                 return;
             }
             Message fault = null;

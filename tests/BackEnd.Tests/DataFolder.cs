@@ -65,24 +65,33 @@ namespace BackEnd.Tests
             }
         }
 
+        private static SqliteConnection Open(string database)
+        {
+            SqliteConnection conn = new SqliteConnection("Data Source=" + Path.Combine(FullPath, database.Contains(".") ? database : database + ".mdb"));
+            conn.Open();
+            return conn;
+        }
+
         public static void Sql(string database, string sql)
         {
-            using (SqliteConnection conn = new SqliteConnection("Data Source=" + Path.Combine(FullPath, database.Contains(".") ? database : database + ".mdb")))
-            {
-                conn.Open();
-                using (SqliteCommand cmd = new SqliteCommand(sql, conn))
-                    cmd.ExecuteNonQuery();
-            }
+            using (SqliteConnection conn = Open(database))
+            using (SqliteCommand cmd = new SqliteCommand(sql, conn))
+                cmd.ExecuteNonQuery();
         }
 
         public static object Scalar(string database, string sql)
         {
-            using (SqliteConnection conn = new SqliteConnection("Data Source=" + Path.Combine(FullPath, database + ".mdb")))
-            {
-                conn.Open();
-                using (SqliteCommand cmd = new SqliteCommand(sql, conn))
-                    return cmd.ExecuteScalar();
-            }
+            using (SqliteConnection conn = Open(database))
+            using (SqliteCommand cmd = new SqliteCommand(sql, conn))
+                return cmd.ExecuteScalar();
+        }
+
+        /// <summary>A copy of the shipped ServerFiles site in the folder, its DataPath set to dataPath.</summary>
+        public static void CopySite(string folder, string dataPath)
+        {
+            Run("cp", "-r \"" + Path.Combine(Root, "003_AutoShopWebService", "ServerFiles") + "\" \"" + folder + "\"");
+            string config = Path.Combine(folder, "ServerFiles", "web.config");
+            File.WriteAllText(config, File.ReadAllText(config).Replace("/srv/autoshop-data", dataPath));
         }
 
         /// <summary>An object as the host reads it from a request's JSON.</summary>

@@ -20,10 +20,10 @@ namespace BackEnd.Tests
 
         public RunningHost()
         {
-            string site = Path.Combine(Path.GetTempPath(), "site-" + Guid.NewGuid().ToString("N"));
-            DataFolder.Run("cp", "-r \"" + Path.Combine(DataFolder.Root, "003_AutoShopWebService", "ServerFiles") + "\" \"" + site + "\"");
-            string config = Path.Combine(site, "web.config");
-            File.WriteAllText(config, File.ReadAllText(config).Replace("/srv/autoshop-data", DataFolder.FullPath));
+            string folder = Path.Combine(Path.GetTempPath(), "site-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            DataFolder.CopySite(folder, DataFolder.FullPath);
+            string site = Path.Combine(folder, "ServerFiles");
 
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();

@@ -30,10 +30,8 @@ namespace BackEnd.Tests
             string folder = NewFolder();
             if (withConfig)
             {
-                DataFolder.Run("cp", "-r \"" + Path.Combine(DataFolder.Root, "003_AutoShopWebService", "ServerFiles") + "\" \"" + folder + "\"");
+                DataFolder.CopySite(folder, dataPath);
                 DataFolder.Run("ln", "-s ServerFiles/web.config \"ServerFiles\\web.config\"", folder);
-                string config = Path.Combine(folder, "ServerFiles", "web.config");
-                File.WriteAllText(config, File.ReadAllText(config).Replace("/srv/autoshop-data", dataPath));
             }
             string before = Environment.CurrentDirectory;
             Environment.CurrentDirectory = folder;
