@@ -98,7 +98,7 @@ namespace DalroVik
                     : "");
 
 
-                ProcessStartInfo installerStartInfo = new ProcessStartInfo(installerName, arguments);
+                ProcessStartInfo installerStartInfo = new ProcessStartInfo(Path.GetFullPath(Path.Combine(AutoUpdateFilesPath, installerName)), arguments);
                 installerStartInfo.WorkingDirectory = "AutoUpdate";
                 installerStartInfo.UseShellExecute = true;
                 installerStartInfo.CreateNoWindow = true;

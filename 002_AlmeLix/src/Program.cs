@@ -105,7 +105,7 @@ namespace AlmeLix
 			string[] tokens = output.Split(new Char[] { ',' });
 			foreach (string token in tokens)
 			{
-				if (token.Contains("bindings"))
+				if (token.Contains("https"))
 				{
 					string[] subTokens = token.Split(new Char[] {':'});
 					// Stops one short of the end because the port is read from the next sub-token

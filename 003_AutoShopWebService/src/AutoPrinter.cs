@@ -48,7 +48,7 @@ namespace AutoShopWebService
 
             StringBuilder sb = new StringBuilder();
             sb.Append(GetDayCodeLine());
-            if (isPrintRequest)
+            if (!isPrintRequest)
             {                                
                 sb.Append("EMAIL").Append(recType).Append("=").Append(emailAddress).Append(Environment.NewLine);
                 sb.Append("EMAIL").Append(recType).Append("MSG=").Append(emailText).Append(Environment.NewLine);                
@@ -96,7 +96,7 @@ namespace AutoShopWebService
 
         private static void CheckCmdReady(bool isPrintRequest, string emailAddress)
         {
-            if (isPrintRequest)
+            if (!isPrintRequest)
             {                
                 if (string.IsNullOrWhiteSpace(emailAddress))
                 {

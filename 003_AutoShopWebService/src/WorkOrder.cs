@@ -485,8 +485,7 @@ namespace AutoShopWebService
 
             string query = @"SELECT OrderNumber, SuppID, Description, Amount, TaskID, DetailedDesc, ServiceNo, Cost, Tax FROM Subs WHERE OrderNumber = ?";
 
-            // Unlike GetTasks, this always reads DataSetup.WOConnString and ignores _dbFilename.
-            using (OleDbConnection subConn = new OleDbConnection(DataSetup.WOConnString))
+            using (OleDbConnection subConn = new OleDbConnection(DataSetup.GetWOConnString(this._dbFilename)))
             {
                 subConn.Open();
 

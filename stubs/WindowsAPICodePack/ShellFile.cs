@@ -1,5 +1,6 @@
 // Stand-in for WindowsAPICodePack's ShellFile thumbnail (Windows shell only): the image file
-// itself, scaled down with System.Drawing to the shell's default thumbnail size.
+// itself, scaled down with System.Drawing to the shell's default thumbnail size; a blank picture
+// of that size for any other file.
 using System.Drawing;
 
 namespace Microsoft.WindowsAPICodePack.Shell
@@ -38,7 +39,11 @@ namespace Microsoft.WindowsAPICodePack.Shell
         {
             get
             {
-                using (Image image = Image.FromFile(path))
+                Image image;
+                // A file that isn't a picture gets a blank placeholder of the thumbnail size.
+                try { image = Image.FromFile(path); }
+                catch (System.OutOfMemoryException) { image = new Bitmap(Size, Size); }
+                using (image)
                 {
                     double scale = System.Math.Min(1.0, (double)Size / System.Math.Max(image.Width, image.Height));
                     return new Bitmap(image, System.Math.Max(1, (int)(image.Width * scale)), System.Math.Max(1, (int)(image.Height * scale)));

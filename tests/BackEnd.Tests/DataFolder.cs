@@ -72,18 +72,25 @@ namespace BackEnd.Tests
             return conn;
         }
 
-        public static void Sql(string database, string sql)
+        /// <summary>Runs the SQL with the values bound to its ? parameters in order.</summary>
+        public static void Sql(string database, string sql, params object[] values)
         {
             using (SqliteConnection conn = Open(database))
-            using (SqliteCommand cmd = new SqliteCommand(sql, conn))
-                cmd.ExecuteNonQuery();
+                Command(conn, sql, values).ExecuteNonQuery();
         }
 
-        public static object Scalar(string database, string sql)
+        public static object Scalar(string database, string sql, params object[] values)
         {
             using (SqliteConnection conn = Open(database))
-            using (SqliteCommand cmd = new SqliteCommand(sql, conn))
-                return cmd.ExecuteScalar();
+                return Command(conn, sql, values).ExecuteScalar();
+        }
+
+        private static SqliteCommand Command(SqliteConnection conn, string sql, object[] values)
+        {
+            SqliteCommand cmd = new SqliteCommand(sql, conn);
+            foreach (object value in values)
+                cmd.Parameters.Add(new SqliteParameter { Value = value });
+            return cmd;
         }
 
         /// <summary>A copy of the shipped ServerFiles site in the folder, its DataPath set to dataPath.</summary>

@@ -18,7 +18,7 @@ namespace BackEnd.Tests
         {
             WorkOrderDBWorker worker = new WorkOrderDBWorker();
             int highest = int.Parse(worker.GetNextWorkOrderNumber(true)) + 1000;
-            DataFolder.Sql("W_Orders", "INSERT INTO Orders (OrderNumber, Status) VALUES ('" + highest.ToString("D9") + "', '1'), ('" + (highest - 1).ToString("D9") + "', '1'), ('/00000007', '0'), ('/00000005', '0')");
+            DataFolder.Sql("W_Orders", "INSERT INTO Orders (OrderNumber, Status) VALUES (?, '1'), (?, '1'), ('/00000007', '0'), ('/00000005', '0')", highest.ToString("D9"), (highest - 1).ToString("D9"));
 
             Assert.Equal("/00000008", worker.GetNextWorkOrderNumber(false));
             Assert.Equal((highest + 1).ToString("D9"), worker.GetNextWorkOrderNumber(true));
@@ -64,7 +64,7 @@ namespace BackEnd.Tests
 
             WebFaultException<WinMobileFault> fault = Assert.Throws<WebFaultException<WinMobileFault>>(() => new WorkOrderService().SaveWorkOrder(NewOrder(7), vehicle));
             Assert.Equal(HttpStatusCode.InternalServerError, fault.StatusCode);
-            Assert.Equal(0L, DataFolder.Scalar("W_Orders", "SELECT COUNT(*) FROM Orders WHERE OrderNumber = '" + next + "'"));
+            Assert.Equal(0L, DataFolder.Scalar("W_Orders", "SELECT COUNT(*) FROM Orders WHERE OrderNumber = ?", next));
             Assert.Equal(0L, DataFolder.Scalar("Premium", "SELECT COUNT(*) FROM MobileWorkOrders WHERE WOMobileNumber = 'device-rollback'"));
         }
     }

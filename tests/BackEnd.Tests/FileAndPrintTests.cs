@@ -76,14 +76,14 @@ namespace BackEnd.Tests
             DataFolder.SignIn(duid: "print-1");
             AutoPrintService service = new AutoPrintService();
             Assert.Equal(HttpStatusCode.BadRequest, Assert.Throws<WebFaultException<WinMobileFault>>(() => service.ProcessWO("-1", "print", "a@b.c", "")).StatusCode);
-            Assert.Equal(HttpStatusCode.BadRequest, Assert.Throws<WebFaultException<WinMobileFault>>(() => service.ProcessWO("000001000", "print", "", "")).StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, Assert.Throws<WebFaultException<WinMobileFault>>(() => service.ProcessWO("000001000", "email", "", "")).StatusCode);
 
-            Assert.Equal(5000, service.ProcessWO("000001000", "print", "a@b.c", "Your invoice"));
+            Assert.Equal(5000, service.ProcessWO("000001000", "email", "a@b.c", "Your invoice"));
             string request = File.ReadAllText(Path.Combine(DataFolder.FullPath, "000001000.do"));
-            Assert.Contains("EMAIL=a@b.c", request);
+            Assert.Contains("EMAIL=a@b.c" + Environment.NewLine + "EMAILMSG=Your invoice", request);
             Assert.Equal("5000", service.CheckStatus("000001000"));
 
-            service.ProcessInspection("000001001", "paper", 2, null, null);
+            service.ProcessInspection("000001001", "print", 2, null, null);
             Assert.Contains("PRINTINSP" + Environment.NewLine + "INSPNUM=2", File.ReadAllText(Path.Combine(DataFolder.FullPath, "000001001.do")));
 
             File.Delete(Path.Combine(DataFolder.FullPath, "000001000.do"));

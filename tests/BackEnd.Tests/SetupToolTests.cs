@@ -118,7 +118,7 @@ namespace BackEnd.Tests
         {
             // The update server, reached through a proxy on this machine that answers from a folder.
             string served = NewFolder();
-            File.WriteAllText(Path.Combine(served, "Svr_Typical.2.0.exe"), "installer");
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Svr_Typical.exe"), Path.Combine(served, "Svr_Typical.2.0.exe"));
             TcpListener proxy = new TcpListener(IPAddress.Loopback, 0);
             proxy.Start();
             new Thread(() =>
@@ -151,7 +151,12 @@ namespace BackEnd.Tests
             string newer = NewFolder();
             File.WriteAllText(Path.Combine(served, "MobileVersions.txt"), "mob=1.0\r\nsvr=2.0\r\n");
             DataFolder.Run("env", update, newer);
-            Assert.Equal("installer", File.ReadAllText(Path.Combine(newer, "AutoUpdate", "Svr_Typical.2.0.exe")));
+            Assert.True(File.Exists(Path.Combine(newer, "AutoUpdate", "Svr_Typical.2.0.exe")));
+            // The installer, started by the tool, logs in its working folder.
+            string log = Path.Combine(newer, "AutoUpdate", "AutoUpdate.log");
+            for (int i = 0; i < 100 && !File.Exists(log); i++)
+                Thread.Sleep(100);
+            Assert.StartsWith("/VERYSILENT", File.ReadAllText(log));
             proxy.Stop();
         }
 

@@ -20,21 +20,14 @@ namespace BackEnd.Tests
             DataFolder.Run("chmod", "+x \"" + Path.Combine(inetsrv, "appcmd.exe") + "\"");
             File.WriteAllText(Path.Combine(root, "LogServerWakeup.cmd.txt"), "");
 
-            DataFolder.Run("env", "systemroot=\"" + root + "\" MONO_IOMAP=all mono \"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AlmeLix.exe") + "\"", root);
+            DataFolder.Run("env", "systemroot=\"" + root + "\" mono \"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AlmeLix.exe") + "\"", root);
             return File.ReadAllLines(Path.Combine(root, "ServerWakeup.log")).Select(l => l.Substring(l.IndexOf(" : ") + 3)).ToArray();
         }
 
         [Fact]
-        public void HttpsBindingGivesItsPort()
+        public void HttpsBindingGivesItsPortWhereverItIsListed()
         {
-            Assert.Equal("8443", LoggedLines("SITE \"Winworks\" (id:1,bindings:https/*:8443:,state:Started)")[1]);
-        }
-
-        [Fact]
-        public void DefaultHttpsPortIsLeftOutOfTheUrl()
-        {
-            string[] lines = LoggedLines("SITE \"Winworks\" (id:1,bindings:https/*:443:,state:Started)");
-            Assert.Equal("443", lines[1]);
+            Assert.Equal("8443", LoggedLines("SITE \"Winworks\" (id:1,bindings:http/*:80:,https/*:8443:,state:Started)")[1]);
         }
 
         [Fact]

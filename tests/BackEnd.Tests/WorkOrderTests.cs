@@ -58,7 +58,7 @@ namespace BackEnd.Tests
                 "\"Customer\":{\"CustomerId\":\"0000000\",\"Name\":\"Walk In\",\"Email\":\"walk@in.example\",\"PriceType\":\"R\"}}");
             string woNumber = service.SaveWorkOrder(Order("-1", 1, TaskJson), vehicle);
 
-            Assert.Equal("walk@in.example", DataFolder.Scalar("Premium", "SELECT CustEmail FROM Autos WHERE WONumber = '" + woNumber + "' AND VIN = '1HGVIN77'"));
+            Assert.Equal("walk@in.example", DataFolder.Scalar("Premium", "SELECT CustEmail FROM Autos WHERE WONumber = ? AND VIN = '1HGVIN77'", woNumber));
         }
 
         [Fact]
@@ -150,16 +150,18 @@ namespace BackEnd.Tests
             string[] ids = service.SaveWorkOrderV2(Order("-1", 1, TaskJson), NewVehicle("HIS1", "Gold")).Split(Globals.IdDelimiter);
             File.Delete(Path.Combine(DataFolder.FullPath, "ARC2025.arc"));
             DataFolder.Run("sh", "-c \"sqlite3 '" + Path.Combine(DataFolder.FullPath, "ARC2025.arc") + "' < '" + Path.Combine(DataFolder.Root, "003_AutoShopWebService", "Data", "W_Orders.sql") + "'\"");
-            DataFolder.Sql("ARC2025.arc", "INSERT INTO Orders (OrderNumber, AutoID, EstWODate, Status, Total) VALUES ('000000500', '" + ids[1] + "', '2025-06-01 08:00:00', '4', 120.5)");
-            DataFolder.Sql("MgmtData", "INSERT INTO Orders (OrderNumber, AutoID, Archive) VALUES ('000000500', '" + ids[1] + "', 'ARC2025 ')");
-            DataFolder.Sql("AutoShop", "UPDATE Automobile SET Recommendations = 'Replace wipers' WHERE AutoID = '" + ids[1] + "';" +
-                "INSERT INTO History (AutoID, ServiceNo, DueDate) VALUES ('" + ids[1] + "', 12, '2026-01-01 00:00:00'), ('" + ids[1] + "', 12, '2099-01-01 00:00:00')");
+            DataFolder.Sql("ARC2025.arc", "INSERT INTO Orders (OrderNumber, AutoID, EstWODate, Status, Total) VALUES ('000000500', ?, '2025-06-01 08:00:00', '4', 120.5);" +
+                "INSERT INTO Subs (OrderNumber, SuppID, Description, Amount, TaskID, Cost, Tax) VALUES ('000000500', 'NAPA001', 'Tow', 80, 2, 50, 'N')", ids[1]);
+            DataFolder.Sql("MgmtData", "INSERT INTO Orders (OrderNumber, AutoID, Archive) VALUES ('000000500', ?, 'ARC2025 ')", ids[1]);
+            DataFolder.Sql("AutoShop", "UPDATE Automobile SET Recommendations = 'Replace wipers' WHERE AutoID = ?;" +
+                "INSERT INTO History (AutoID, ServiceNo, DueDate) VALUES (?, 12, '2026-01-01 00:00:00'), (?, 12, '2099-01-01 00:00:00')", ids[1], ids[1], ids[1]);
 
             var history = new HistoryService().GetHistory(ids[1]);
 
             Assert.Equal(new[] { ids[0], "000000500" }, history.OfType<WorkOrder>().Select(w => w.WONumber));
             Assert.Equal("Brakes", history.OfType<WorkOrder>().First().Jobs.Single().Name);
             Assert.Equal(120.5m, history.OfType<WorkOrder>().Last().Total);
+            Assert.Equal("Tow", history.OfType<WorkOrder>().Last().Jobs.OfType<Sublet>().Single().Name);
             Assert.Equal(new[] { "Oil change", "Replace wipers" }, history.OfType<Recommendation>().Select(r => r.Description));
             Assert.Empty(new HistoryService().GetHistory(Globals.New7CharObjectId));
         }
