@@ -24,7 +24,6 @@ namespace AutoShopWebService
 
         public string EmplId { get; private set; }
         public string Duid { get; private set; }
-        public string AppId { get; private set; }
         private string _emplName;
         private int _rights;
 
@@ -53,7 +52,7 @@ namespace AutoShopWebService
                         {
                             int rights;
                             int.TryParse(Convert.ToString(reader["Security"]), out rights);
-                            session = new Session { EmplId = reader["IDNumber"] as string, _emplName = reader["NickName"] as string, _rights = rights, Duid = duid, AppId = appid };
+                            session = new Session { EmplId = reader["IDNumber"] as string, _emplName = reader["NickName"] as string, _rights = rights, Duid = duid };
                         }
                     }
                 }

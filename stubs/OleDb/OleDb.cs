@@ -31,15 +31,8 @@ namespace System.Data.OleDb
             dataSource = m.Success ? Path.GetFullPath(m.Groups[1].Value.Trim()) : "";
         }
 
-        public ConnectionState State
-        {
-            get { return Inner == null ? ConnectionState.Closed : Inner.State; }
-        }
-
         public void Open()
         {
-            if (!File.Exists(dataSource))
-                throw new OleDbException("Could not find file '" + dataSource + "'.");
             if (shared == null)
                 shared = new Dictionary<string, KeyValuePair<SqliteConnection, int>>();
             KeyValuePair<SqliteConnection, int> entry;
@@ -57,7 +50,7 @@ namespace System.Data.OleDb
             return new OleDbTransaction(this, Inner.BeginTransaction());
         }
 
-        public void Close()
+        public void Dispose()
         {
             if (Inner == null)
                 return;
@@ -71,14 +64,9 @@ namespace System.Data.OleDb
             }
             Inner = null;
         }
-
-        public void Dispose()
-        {
-            Close();
-        }
     }
 
-    public class OleDbTransaction : IDisposable
+    public class OleDbTransaction
     {
         internal SqliteTransaction Inner;
 
@@ -102,22 +90,10 @@ namespace System.Data.OleDb
             Inner.Rollback();
             Connection = null;
         }
-
-        public void Dispose()
-        {
-            if (Connection != null)
-                Rollback();
-        }
-    }
-
-    public class OleDbException : Exception
-    {
-        public OleDbException(string message, Exception inner = null) : base(message, inner) { }
     }
 
     public class OleDbParameter
     {
-        public string ParameterName { get; set; }
         public object Value { get; set; }
     }
 
@@ -125,7 +101,7 @@ namespace System.Data.OleDb
     {
         public OleDbParameter AddWithValue(string parameterName, object value)
         {
-            OleDbParameter parameter = new OleDbParameter { ParameterName = parameterName, Value = value };
+            OleDbParameter parameter = new OleDbParameter { Value = value };
             Add(parameter);
             return parameter;
         }
@@ -135,7 +111,6 @@ namespace System.Data.OleDb
     {
         private static readonly Regex DateText = new Regex(@"^(\d{1,2}/\d{1,2}/\d{4}( \d{1,2}:\d{2}(:\d{2})?( [AP]M)?)?|\d{1,2}:\d{2}:\d{2} [AP]M)$");
 
-        public OleDbCommand() : this(null, null, null) { }
         public OleDbCommand(string commandText) : this(commandText, null, null) { }
         public OleDbCommand(string commandText, OleDbConnection connection) : this(commandText, connection, null) { }
 
@@ -162,24 +137,13 @@ namespace System.Data.OleDb
         public OleDbDataReader ExecuteReader(CommandBehavior behavior)
         {
             string sql = CommandType == CommandType.TableDirect ? "SELECT * FROM [" + CommandText + "]" : CommandText;
-            SqliteCommand command = Build(sql);
-            try
-            {
-                return new OleDbDataReader(command.ExecuteReader(behavior), sql);
-            }
-            catch (SqliteException ex)
-            {
-                throw new OleDbException(ex.Message, ex);
-            }
+            return new OleDbDataReader(Build(sql).ExecuteReader(behavior), sql);
         }
 
         public int ExecuteNonQuery()
         {
             using (SqliteCommand command = Build(CommandText))
-            {
-                try { return command.ExecuteNonQuery(); }
-                catch (SqliteException ex) { throw new OleDbException(ex.Message, ex); }
-            }
+                return command.ExecuteNonQuery();
         }
 
         public object ExecuteScalar()
@@ -204,9 +168,9 @@ namespace System.Data.OleDb
         internal static string ToSqlite(string sql)
         {
             sql = sql.Trim().TrimEnd(';');
-            Match top = Regex.Match(sql, @"^SELECT\s+(DISTINCT\s+)?TOP\s+(\d+)\s+", RegexOptions.IgnoreCase);
+            Match top = Regex.Match(sql, @"^SELECT\s+TOP\s+(\d+)\s+", RegexOptions.IgnoreCase);
             if (top.Success)
-                sql = "SELECT " + top.Groups[1].Value + sql.Substring(top.Length) + " LIMIT " + top.Groups[2].Value;
+                sql = "SELECT " + sql.Substring(top.Length) + " LIMIT " + top.Groups[1].Value;
             sql = Regex.Replace(sql, @"('[^']*')\s*\+", "$1 ||");
             sql = Regex.Replace(sql, @"\+\s*('[^']*')", "|| $1");
             return Regex.Replace(sql, @"\bLEFT\s*\(([^,()]+),", "substr($1,1,", RegexOptions.IgnoreCase);
@@ -251,10 +215,10 @@ namespace System.Data.OleDb
 
         private static string[] SelectList(string sql)
         {
-            Match m = Regex.Match(sql, @"^\s*SELECT\s+(DISTINCT\s+)?(TOP\s+\d+\s+)?(.*?)\s+FROM\s", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            Match m = Regex.Match(sql, @"^\s*SELECT\s+(TOP\s+\d+\s+)?(.*?)\s+FROM\s", RegexOptions.IgnoreCase | RegexOptions.Singleline);
             if (!m.Success)
                 return null;
-            return m.Groups[3].Value.Split(',').Select(s => s.Trim()).ToArray();
+            return m.Groups[2].Value.Split(',').Select(s => s.Trim()).ToArray();
         }
 
         public int FieldCount
@@ -294,24 +258,14 @@ namespace System.Data.OleDb
             }
         }
 
-        public string GetString(int i)
-        {
-            return (string)this[i];
-        }
-
         public DataTable GetSchemaTable()
         {
             return inner.GetSchemaTable();
         }
 
-        public void Close()
-        {
-            inner.Dispose();
-        }
-
         public void Dispose()
         {
-            Close();
+            inner.Dispose();
         }
     }
 }

@@ -24,7 +24,7 @@ namespace BackEnd.Tests
             // The shop program's executable tells the database version (7.2: files on vehicles).
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "garsavo1024.exe"), Path.Combine(FullPath, "garsavo1024.exe"), true);
             Sql("AutoShop", "INSERT INTO Employees (NickName, Name, IDNumber, Password, Security, Status) VALUES " +
-                "('tech', 'Tom Tech', '111-11-1111', 'secret', 4, '1'), ('viewer', 'Val Viewer', '222-22-2222', 'pw', 0, '1')");
+                "('tech', 'Tom Tech', '111-11-1111', 'secret', 4, '1'), ('writer', 'Wes Writer', '333-33-3333', 'pw', 3, '1')");
             Sql("Premium", "INSERT INTO Devices (DeviceId, AppId) VALUES ('device-1', 'MOB'), ('tablet-9', 'INS')");
             Sql("AutoShop", "INSERT INTO Customer (CustID, Name, HomePhone, Type, City, State, ZipCode) VALUES ('SMIT001', 'Smith', '555-0100', 'R', 'Springfield', 'IL', '62701');" +
                 "INSERT INTO Automobile (AutoID, CustID, AutoVIN, AutoLicPlate, AutoMake, AutoModel, AutoYear, AutoLastIn, AutoMileage, ProdDate, State, ProfileType, Recommendations) " +

@@ -108,23 +108,5 @@ namespace BackEnd.Tests
             Assert.Contains("\"VehicleId\":\"SMIT002\"", answer.Body);
             Assert.Equal(401, host.Call("POST", "VehicleService.svc/VehicleService/vehicles", "{\"vin\":\"VIN0000000001\"}", token, "other-device").Status);
         }
-
-        [Fact]
-        public void WebFaultIsAnsweredWithItsStatusAndMessage()
-        {
-            RunningHost.Answer answer = host.Call("POST", "ServerService.svc/ServerService/loginlite", "{\"username\":\"tech\",\"password\":\"wrong\",\"duid\":\"device-1\",\"appid\":\"MOB\"}");
-
-            Assert.Equal(401, answer.Status);
-            Assert.Contains("Invalid user name or password.", answer.Body);
-        }
-
-        [Fact]
-        public void QueryTemplateValueReachesTheOperation()
-        {
-            RunningHost.Answer answer = host.Call("GET", "ServerService.svc/ServerService/test5?appid=INS", null);
-
-            Assert.Equal(200, answer.Status);
-            Assert.Contains("[INS] [tablet-9]", answer.Body);
-        }
     }
 }

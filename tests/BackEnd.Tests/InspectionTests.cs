@@ -77,8 +77,9 @@ namespace BackEnd.Tests
         [Fact]
         public void SavingAnInspectionNeedsTheInspectionRight()
         {
-            DataFolder.SignIn("viewer", "pw");
-            Assert.Equal(HttpStatusCode.Forbidden, Assert.Throws<WebFaultException<WinMobileFault>>(() => service.GetInspectionTemplates()).StatusCode);
+            DataFolder.SignIn("writer", "pw");
+            Inspection inspection = FilledTemplate("SMIT002");
+            Assert.Equal(HttpStatusCode.Forbidden, Assert.Throws<WebFaultException<WinMobileFault>>(() => service.SaveInspection(inspection)).StatusCode);
         }
     }
 }

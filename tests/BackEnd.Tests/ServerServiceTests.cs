@@ -56,6 +56,7 @@ namespace BackEnd.Tests
             Assert.Contains("[startNumber: 1000]", service.Test4());
             Assert.Contains("[uses Access 97: True]", service.Test4());
             Assert.Equal("[INS] [tablet-9]", service.Test5("INS"));
+            Assert.Equal("[MOB] [device-1]", service.Test5(""));
             Assert.StartsWith("I'm awake... ", service.Wakeup());
         }
     }

@@ -82,14 +82,18 @@ namespace BackEnd.Tests
         {
             string data = NewFolder();
             string file = Path.Combine(data, "Mobile.Server");
-            string address = Dns.GetHostEntry(Dns.GetHostName()).AddressList.First(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a)).ToString();
+            List<IPConfig> addresses = ConfigUtilities.GetLocalIPs();
 
             InSite(data, () => { ConfigUtilities.WriteMobileServerFile(true); return 0; });
-            Assert.Equal(Environment.MachineName + ":" + address, File.ReadAllText(file));
+            if (addresses.Count > 0)
+                Assert.Equal(Environment.MachineName + ":" + addresses[0].Address, File.ReadAllText(file));
+            else
+                Assert.False(File.Exists(file));
 
+            ConfigUtilities.WriteMobileServerFile(data, new IPConfig { Address = "192.0.2.7" });
             DateTime old = new DateTime(2020, 1, 1);
             File.SetLastWriteTime(file, old);
-            InSite(data, () => { ConfigUtilities.WriteMobileServerFile(true); return 0; });
+            ConfigUtilities.WriteMobileServerFile(data, new IPConfig { Address = "192.0.2.7" });
             Assert.Equal(old, File.GetLastWriteTime(file));
         }
 

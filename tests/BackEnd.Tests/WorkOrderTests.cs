@@ -79,6 +79,30 @@ namespace BackEnd.Tests
         }
 
         [Fact]
+        public void NextNumbersFollowTheHighestOrder()
+        {
+            WorkOrderDBWorker worker = new WorkOrderDBWorker();
+            int highest = int.Parse(worker.GetNextWorkOrderNumber(true)) + 1000;
+            DataFolder.Sql("W_Orders", "INSERT INTO Orders (OrderNumber, Status) VALUES (?, '1'), (?, '1'), ('/00000007', '0'), ('/00000005', '0')", highest.ToString("D9"), (highest - 1).ToString("D9"));
+
+            Assert.Equal("/00000008", worker.GetNextWorkOrderNumber(false));
+            Assert.Equal((highest + 1).ToString("D9"), worker.GetNextWorkOrderNumber(true));
+        }
+
+        [Fact]
+        public void OrderSaveFailingMidwayLeavesNoRow()
+        {
+            DataFolder.SignIn(duid: "device-rollback");
+            Vehicle vehicle = new VehicleService().GetVehicles("VIN0000000001", null, null, null, null)[0];
+            vehicle.Customer = null;
+            string next = new WorkOrderDBWorker().GetNextWorkOrderNumber(true);
+
+            Assert.Equal(HttpStatusCode.InternalServerError, Assert.Throws<WebFaultException<WinMobileFault>>(() => service.SaveWorkOrder(Order("-1", 7), vehicle)).StatusCode);
+            Assert.Equal(0L, DataFolder.Scalar("W_Orders", "SELECT COUNT(*) FROM Orders WHERE OrderNumber = ?", next));
+            Assert.Equal(0L, DataFolder.Scalar("Premium", "SELECT COUNT(*) FROM MobileWorkOrders WHERE WOMobileNumber = 'device-rollback'"));
+        }
+
+        [Fact]
         public void OrderWithVehicleAndItsFaults()
         {
             DataFolder.SignIn(duid: "wo-device-3");
