@@ -5,11 +5,12 @@ set -euo pipefail
 here="$(cd "$(dirname "$0")" && pwd)"
 out="$1"
 mkdir -p "$out"
-for db in Premium AutoShop ShopData W_Orders MgmtData; do
-    rm -f "$out/$db.mdb" && sqlite3 "$out/$db.mdb" < "$here/$db.sql"
+# database <file> <schema>: a new SQLite file from Data/<schema>.sql
+database() { rm -f "$out/$1" && sqlite3 "$out/$1" < "$here/$2.sql"; }
+for db in Premium AutoShop ShopData W_Orders MgmtData locality; do
+    database "$db.mdb" "$db"
 done
-rm -f "$out/MgmtData.arc" && sqlite3 "$out/MgmtData.arc" < "$here/MgmtData.sql"
-rm -f "$out/vehicles.dat" && sqlite3 "$out/vehicles.dat" < "$here/vehicles.sql"
-rm -f "$out/locality.mdb" && sqlite3 "$out/locality.mdb" < "$here/locality.sql"
+database MgmtData.arc MgmtData
+database vehicles.dat vehicles
 mkdir -p "$out/Attachments" "$out/Sys"
 cp "$here/autoshop.ini" "$here/DataAccess.ini" "$out/"

@@ -65,6 +65,16 @@ namespace BackEnd.Tests
             }
         }
 
+        /// <summary>An executable script that prints the given text and records its arguments, one a line.</summary>
+        public static string Script(string folder, string name, string output)
+        {
+            string path = Path.Combine(folder, name);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, "#!/bin/sh\nfor a in \"$@\"; do echo \"$a\" >> \"" + path + ".args\"; done\ncat <<'END'\n" + output + "\nEND\n");
+            Run("chmod", "+x \"" + path + "\"");
+            return path;
+        }
+
         private static SqliteConnection Open(string database)
         {
             SqliteConnection conn = new SqliteConnection("Data Source=" + Path.Combine(FullPath, database.Contains(".") ? database : database + ".mdb"));

@@ -75,9 +75,9 @@ namespace BackEnd.Tests
                 return new Answer { Status = (int)response.StatusCode, Body = reader.ReadToEnd() };
         }
 
-        public string SignIn(string user = "tech", string password = "secret", string duid = "device-1")
+        public string SignIn()
         {
-            Answer answer = Call("POST", "ServerService.svc/ServerService/loginlite", "{\"username\":\"" + user + "\",\"password\":\"" + password + "\",\"duid\":\"" + duid + "\",\"appid\":\"MOB\"}");
+            Answer answer = Call("POST", "ServerService.svc/ServerService/loginlite", "{\"username\":\"tech\",\"password\":\"secret\",\"duid\":\"device-1\",\"appid\":\"MOB\"}");
             Assert.Equal(200, answer.Status);
             return answer.Body.Trim('"');
         }

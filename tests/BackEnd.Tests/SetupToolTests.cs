@@ -39,16 +39,6 @@ namespace BackEnd.Tests
             finally { Environment.CurrentDirectory = before; }
         }
 
-        /// <summary>An executable script that prints the given text and records its arguments, one a line.</summary>
-        private static string Script(string folder, string name, string output)
-        {
-            string path = Path.Combine(folder, name);
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, "#!/bin/sh\nfor a in \"$@\"; do echo \"$a\" >> \"" + path + ".args\"; done\ncat <<'END'\n" + output + "\nEND\n");
-            DataFolder.Run("chmod", "+x \"" + path + "\"");
-            return path;
-        }
-
         private static T WithVariable<T>(string name, string value, Func<T> call)
         {
             string before = Environment.GetEnvironmentVariable(name);
@@ -101,18 +91,18 @@ namespace BackEnd.Tests
         public void SslPortIsReadFromAppcmdAndItsCertificateFromNetsh()
         {
             string root = NewFolder();
-            Script(root, "System32/inetsrv/appcmd.exe", "SITE \"Ixdera\" (id:1,bindings:https/*:8443:,state:Started)");
+            DataFolder.Script(root, "System32/inetsrv/appcmd.exe", "SITE \"Ixdera\" (id:1,bindings:https/*:8443:,state:Started)");
             Assert.Equal(8443, WithVariable("systemroot", root, () => ConfigUtilities.GetSSLPort()));
             Assert.Equal(new[] { "list", "sites", "Ixdera" }, File.ReadAllLines(Path.Combine(root, "System32/inetsrv/appcmd.exe.args")));
 
             string other = NewFolder();
-            Script(other, "System32/inetsrv/appcmd.exe", "SITE \"Ixdera\" (id:1,bindings:http/*:80:,state:Started)");
+            DataFolder.Script(other, "System32/inetsrv/appcmd.exe", "SITE \"Ixdera\" (id:1,bindings:http/*:80:,state:Started)");
             Assert.Equal(-1, WithVariable("systemroot", other, () => ConfigUtilities.GetSSLPort()));
 
             string path = Environment.GetEnvironmentVariable("PATH");
-            Script(root, "netsh", "    Certificate Hash             : 21793321024cc74bc1dd9f7f7b9feabf3a47930f");
+            DataFolder.Script(root, "netsh", "    Certificate Hash             : 21793321024cc74bc1dd9f7f7b9feabf3a47930f");
             Assert.True(WithVariable("PATH", root + ":" + path, () => ConfigUtilities.IsPortUsingCert(8443)));
-            Script(other, "netsh", "    Certificate Hash             : fefc33a5084a2c01e04d8b107fbbf621a6ecd4e5");
+            DataFolder.Script(other, "netsh", "    Certificate Hash             : fefc33a5084a2c01e04d8b107fbbf621a6ecd4e5");
             Assert.False(WithVariable("PATH", other + ":" + path, () => ConfigUtilities.IsPortUsingCert(8443)));
             Assert.Equal(new[] { "http", "show", "sslcert", "ipport=0.0.0.0:8443" }, File.ReadAllLines(Path.Combine(other, "netsh.args")));
         }
@@ -168,7 +158,7 @@ namespace BackEnd.Tests
         public void SetUserAndRestoreDefaultSendTheirAppcmdCommands()
         {
             string root = NewFolder();
-            string appcmd = Script(root, "System32/inetsrv/appcmd.exe", "");
+            string appcmd = DataFolder.Script(root, "System32/inetsrv/appcmd.exe", "");
             string[] args = WithVariable("systemroot", root, () =>
             {
                 Exception error = null;

@@ -14,10 +14,7 @@ namespace BackEnd.Tests
         private static string[] LoggedLines(string appcmdOutput)
         {
             string root = Path.Combine(Path.GetTempPath(), "wakeup-" + Guid.NewGuid().ToString("N"));
-            string inetsrv = Path.Combine(root, "System32", "inetsrv");
-            Directory.CreateDirectory(inetsrv);
-            File.WriteAllText(Path.Combine(inetsrv, "appcmd.exe"), "#!/bin/sh\necho '" + appcmdOutput + "'\n");
-            DataFolder.Run("chmod", "+x \"" + Path.Combine(inetsrv, "appcmd.exe") + "\"");
+            DataFolder.Script(root, "System32/inetsrv/appcmd.exe", appcmdOutput);
             File.WriteAllText(Path.Combine(root, "LogServerWakeup.cmd.txt"), "");
 
             DataFolder.Run("env", "systemroot=\"" + root + "\" mono \"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AlmeLix.exe") + "\"", root);
