@@ -50,8 +50,8 @@ namespace AutoShopWebService
             sb.Append(GetDayCodeLine());
             if (!isPrintRequest)
             {                                
-                sb.Append("EMAIL").Append(recType).Append("=").Append(emailAddress).Append(Environment.NewLine);
-                sb.Append("EMAIL").Append(recType).Append("MSG=").Append(emailText).Append(Environment.NewLine);                
+                sb.Append("EMAIL").Append(recType).Append("=").Append(OneLine(emailAddress)).Append(Environment.NewLine);
+                sb.Append("EMAIL").Append(recType).Append("MSG=").Append(OneLine(emailText)).Append(Environment.NewLine);                
             }
             else
             {
@@ -79,6 +79,14 @@ namespace AutoShopWebService
             // overwrites a pending one.
             WriteCmdFile(woNumber, sb.ToString());
             return GetDefaultPollTime();
+        }
+
+        /// <summary>
+        /// The agent reads the file a line at a time, so each line break in a value becomes a space.
+        /// </summary>
+        private static string OneLine(string value)
+        {
+            return value == null ? null : System.Text.RegularExpressions.Regex.Replace(value, @"\r\n?|\n", " ");
         }
 
         static void WriteCmdFile(string woNumber, string contents)
@@ -255,7 +263,7 @@ namespace AutoShopWebService
             float fRandVal;
             int intCode;
             char[] arrVals;
-            TimeSpan ts = DateTime.Now.Subtract(DateTime.Parse("12/30/1899"));
+            TimeSpan ts = DateTime.Now.Subtract(new DateTime(1899, 12, 30));
 
             float fDays = ts.Days;
 

@@ -79,7 +79,7 @@ namespace AutoShopWebService
                 cmd.Parameters.AddWithValue("Type", PriceType);
                 cmd.Parameters.AddWithValue("CustID", CustomerId);
                 cmd.Parameters.AddWithValue("Notes", string.IsNullOrEmpty(Email) ? "" : "]eMail:" + Email);
-                cmd.Parameters.AddWithValue(phoneDescColumn, PhoneDesc);
+                cmd.Parameters.AddWithValue(phoneDescColumn, PhoneDesc ?? "");
                 cmd.ExecuteNonQuery();
             }
 
@@ -295,7 +295,7 @@ namespace AutoShopWebService
             using (OleDbCommand cmd = new OleDbCommand(sql, dbContext.AutoConn, dbContext.AutoTrans))
             {
                 cmd.CommandType = System.Data.CommandType.Text;
-                cmd.Parameters.AddWithValue("PhoneDesc", PhoneDesc);
+                cmd.Parameters.AddWithValue("PhoneDesc", PhoneDesc ?? "");
                 cmd.Parameters.AddWithValue("PhoneNum", Phone);
                 cmd.Parameters.AddWithValue("CustID", CustomerId);
                 cmd.Parameters.AddWithValue("PhoneOrder", phoneOrder);

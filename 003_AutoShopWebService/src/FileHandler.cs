@@ -240,9 +240,9 @@ namespace AutoShopWebService
                 {
                     throw new WebFaultException<WinMobileFault>(new WinMobileFault("Attachments directory not found."), HttpStatusCode.NotFound);
                 }
-                // Takes names like "AU12.JPG", strips the root and the 4-character extension, and
-                // keeps only numeric middles. E.g. AU3 and AU12 give next number 13.
-                var filenames = Directory.GetFiles(Globals.AttachmentsPath, FilenameRoot + "*." + Ext).Select(f => System.IO.Path.GetFileName(f)).Select(f => f.Substring(FilenameRoot.Length, f.Length - (FilenameRoot.Length + 4))).Where(f => { long test; return long.TryParse(f, out test); }).Select(f => long.Parse(f)).OrderBy(f => f).ToArray();
+                // Takes names like "AU12.JPG", strips the root and the extension, whatever its
+                // length, and keeps only numeric middles. E.g. AU3 and AU12 give next number 13.
+                var filenames = Directory.GetFiles(Globals.AttachmentsPath, FilenameRoot + "*." + Ext).Select(f => System.IO.Path.GetFileNameWithoutExtension(f)).Select(f => f.Substring(FilenameRoot.Length)).Where(f => { long test; return long.TryParse(f, out test); }).Select(f => long.Parse(f)).OrderBy(f => f).ToArray();
                 long count = 1;
                 if (filenames.Count() > 0) count = filenames.Last() + 1;
                 Filename = System.IO.Path.ChangeExtension(FilenameRoot + GetFilenameNumericPortion(count), Ext);
@@ -297,9 +297,9 @@ namespace AutoShopWebService
                     attachmentsCommand.Parameters.AddWithValue("UserId", session.EmplId);
                     attachmentsCommand.Parameters.AddWithValue("FileName", Filename);
                     attachmentsCommand.ExecuteNonQuery();
-                    // Takes the highest id as the new row. That is only right if no other insert
-                    // happens in between; the lock above does not cover this step.
-                    attachmentsCommand.CommandText = "SELECT max(ID) FROM Attachments";
+                    // The id of the row this connection just inserted, whatever other inserts run
+                    // beside it.
+                    attachmentsCommand.CommandText = "SELECT @@IDENTITY";
                     FileId = Convert.ToInt64(attachmentsCommand.ExecuteScalar());
                 }
             }

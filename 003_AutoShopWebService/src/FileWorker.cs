@@ -181,15 +181,17 @@ namespace AutoShopWebService
         }
         private static void SaveThumbnail(string filePath)
         {
-            ShellFile shellFile = ShellFile.FromFilePath(filePath);
-            Bitmap shellThumb = shellFile.Thumbnail.Bitmap;
-            ImageCodecInfo myImageCodecInfo = GetEncoderInfo("image/jpeg");
-            EncoderParameter myEncoderParameter = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, 80L);
-            EncoderParameters myEncoderParameters = new EncoderParameters(1);
-            myEncoderParameters.Param[0] = myEncoderParameter;
-            // Saved as JPEG at quality 80 under the "-t.jpg" name that GetThumbnailFilename
-            // derives.
-            shellThumb.Save(GetThumbnailFilename(filePath), myImageCodecInfo, myEncoderParameters);
+            using (ShellFile shellFile = ShellFile.FromFilePath(filePath))
+            using (Bitmap shellThumb = shellFile.Thumbnail.Bitmap)
+            {
+                ImageCodecInfo myImageCodecInfo = GetEncoderInfo("image/jpeg");
+                EncoderParameter myEncoderParameter = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, 80L);
+                EncoderParameters myEncoderParameters = new EncoderParameters(1);
+                myEncoderParameters.Param[0] = myEncoderParameter;
+                // Saved as JPEG at quality 80 under the "-t.jpg" name that GetThumbnailFilename
+                // derives.
+                shellThumb.Save(GetThumbnailFilename(filePath), myImageCodecInfo, myEncoderParameters);
+            }
         }
         private static void Save(string filePath, Stream inStream)
         {

@@ -69,6 +69,7 @@ namespace AutoShopWebService
 			// missing, the current values stay.
 			if (File.Exists(cmdFile) && lastCmdReadTime < File.GetLastWriteTime(cmdFile))
 			{
+				DateTime readStart = DateTime.Now;
 				using (StreamReader sr = new StreamReader(cmdFile))
 				{
 					while (!sr.EndOfStream)
@@ -112,8 +113,8 @@ namespace AutoShopWebService
                      int storeIdIdx = cmdLine.IndexOf("/S:");
                      if(storeIdIdx >= 0)
                      {
-								// The store id is the single character after "/S:".
-								storeId = cmdLine.Substring(storeIdIdx + 3, 1);
+								// The store id is the single character after "/S:", or "" at the end of the line.
+								storeId = cmdLine.Substring(storeIdIdx + 3, Math.Min(1, cmdLine.Length - storeIdIdx - 3));
 							}
 							else
 							{
@@ -129,8 +130,8 @@ namespace AutoShopWebService
 							}
                   }
                }
-               // The time is taken after reading, so a write during the read is not noticed later.
-               lastCmdReadTime = DateTime.Now;
+               // The time is taken before reading, so a write during the read is read next time.
+               lastCmdReadTime = readStart;
 				}
 			}
       }

@@ -241,14 +241,13 @@ namespace AutoShopWebService
 
                 if (File.Exists(IniFileFullName)) 
                 {
-                    // The file's write time is compared with the time of the last read. A file
-                    // saved while a read is running gets an older stamp than LastIniReadTime, so
-                    // that change may be missed until the next write.
+                    // The file's write time is compared with the time the last read started, so a
+                    // file saved while a read is running is read again.
                     if (LastIniReadTime < File.GetLastWriteTime(IniFileFullName)) 
                     {
-                        // The read time is recorded before parsing. If parsing throws, the
-                        // half-loaded values stay in place until the file is written again.
-                        LastIniReadTime = DateTime.Now;
+                        // The read time is recorded only once parsing is done. If parsing throws,
+                        // the next access reads the file again.
+                        DateTime readStart = DateTime.Now;
                         // Every field returns to its default first, so a key that has been removed
                         // from the file no longer keeps its old value.
                         ResetToDefaults();
@@ -268,6 +267,7 @@ namespace AutoShopWebService
                         // MenuPricing is read by key rather than by scanning the section. "yes" in
                         // any case turns it on, and anything else turns it off.
                         menuPricing = reader.ReadSetting(PRINTING_SECTION_NAME, MENU_PRICING_NAME, "no").Equals("yes", StringComparison.InvariantCultureIgnoreCase);
+                        LastIniReadTime = readStart;
                     }
                 } 
                 else

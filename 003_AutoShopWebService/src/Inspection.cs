@@ -173,12 +173,13 @@ namespace AutoShopWebService
             }
             else if (WasAdded)
             {
-                // When only one inspection per order is allowed, an existing one is deleted before
-                // the insert so that a repeated add replaces it.
+                // When only one inspection per order is allowed, an existing one's rows are deleted
+                // before the insert so that a repeated add replaces it. Its files stay: the new
+                // items take them over.
                 if (GARSAVOIniFile.MultiWOInsp == false && AlreadyInDB(dbContext, dbHasInspectNum))
                 {
                     log.Info("An inspection has already been added with this OrderNumber, replacing that on the 'last write wins' principle and since it might have been from a previous timeout.");
-                    Delete(session, dbContext, dbHasInspectNum);
+                    Delete(session, dbContext, dbHasInspectNum, false);
                 }
                 SaveAsNew(session, dbContext, dbHasInspectNum, genNewInspectNum);
             }
@@ -195,15 +196,15 @@ namespace AutoShopWebService
             }
         }
         /// <summary>
-        /// Deletes the item files first, then all rows of this inspection in one statement.
-        /// Deleting no rows is only logged, not an error.
+        /// Deletes the item files first, unless deleteFiles is false, then all rows of this
+        /// inspection in one statement. Deleting no rows is only logged, not an error.
         /// </summary>
-        internal void Delete(Session session, DBContext dbContext, bool dbHasInspectNum)
+        internal void Delete(Session session, DBContext dbContext, bool dbHasInspectNum, bool deleteFiles = true)
         {
             session.ValidateAction((int)SecurityCodes.EditWO);
 
             // before we delete the db rows lets delete any file based items
-            foreach (var inspFile in Items.Select(f=>f.ItemFile).Where(f=> !string.IsNullOrEmpty(f.Filename)))
+            foreach (var inspFile in Items.Select(f=>f.ItemFile).Where(f=> deleteFiles && !string.IsNullOrEmpty(f.Filename)))
             {
                 inspFile.Delete();
             }
@@ -249,8 +250,8 @@ namespace AutoShopWebService
         }
 
         /// <summary>
-        /// Updates the header's author and time, then each item. The header UPDATE runs on a new
-        /// connection outside dbContext's transaction, so a rollback does not undo it.
+        /// Updates the header's author and time, then each item, all in dbContext's transaction,
+        /// so a rollback undoes the header too.
         /// </summary>
         private void Update(Session session, DBContext dbContext, bool dbHasInspectNum)
         {
@@ -271,21 +272,17 @@ namespace AutoShopWebService
             }
 
             int rows = 0;
-            using (var conn = new OleDbConnection(DataSetup.WOConnString))
+            using (var cmd = new OleDbCommand(cmdText, dbContext.WOConn, dbContext.WOTrans))
             {
-                conn.Open();
-                using (var cmd = new OleDbCommand(cmdText, conn))
+                cmd.Parameters.AddWithValue("InspectIcon", session.EmplId);
+                cmd.Parameters.AddWithValue("Description", DateTime.Now.ToString());
+                cmd.Parameters.AddWithValue("OrderNumber", WONumber);
+                if (dbHasInspectNum)
                 {
-                    cmd.Parameters.AddWithValue("InspectIcon", session.EmplId);
-                    cmd.Parameters.AddWithValue("Description", DateTime.Now.ToString());
-                    cmd.Parameters.AddWithValue("OrderNumber", WONumber);
-                    if (dbHasInspectNum)
-                    {
-                        cmd.Parameters.AddWithValue("InspectNum", InspectNum);
-                    }
-			        cmd.CommandType = CommandType.Text;
-                    rows = cmd.ExecuteNonQuery();
+                    cmd.Parameters.AddWithValue("InspectNum", InspectNum);
                 }
+		        cmd.CommandType = CommandType.Text;
+                rows = cmd.ExecuteNonQuery();
             }
             // Anything other than exactly one header row updated, zero or duplicates, fails the
             // save and leaves the items unchanged.
@@ -728,9 +725,9 @@ namespace AutoShopWebService
                         if (reader.Read())
                         {
                             bool didRead = true;
-                            // useInspectNum is passed as true even when the column is missing; the
-                            // SQL already filters by number.
-                            var inspection = new Inspection(reader, false, true, out didRead);
+                            // The number is read only where the column exists; the SQL already
+                            // filters by it.
+                            var inspection = new Inspection(reader, false, useInspectNum, out didRead);
                             return inspection;
                         }
                     }

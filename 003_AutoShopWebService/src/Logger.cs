@@ -10,20 +10,24 @@ namespace AutoShopWebService
     public class Logger
     {
         private static bool _isInited = false;
+        private static readonly object _initLock = new object();
 
         public static ILog GetLog(Type type)
         {
-            if (!_isInited)
+            lock (_initLock)
             {
-                InitializeLogger();
+                if (!_isInited)
+                {
+                    InitializeLogger();
+                }
             }
             return LogManager.GetLogger(type);
         }
 
         private static void InitializeLogger()
         {
-            // Set before configuring so repeated calls skip initialisation. The flag is not
-            // synchronised, though.
+            // Set before configuring so repeated calls skip initialisation; GetLog holds the lock
+            // until the appender is attached.
             _isInited = true;
             Hierarchy hierarchy = (Hierarchy)LogManager.GetRepository();
 

@@ -12,7 +12,7 @@ using log4net.Config;
 namespace AutoShopWebService {
   /// <summary>
   /// Web HTTP endpoints for inspections. Each public call starts with Session.Validate(); rights
-  /// checks happen in the private helpers, so new endpoints should go through them.
+  /// checks happen in the private helpers, or just after Validate() in the remove calls.
   /// </summary>
   public class InspectionService : IInspectionService {
     /// <summary>
@@ -145,6 +145,7 @@ namespace AutoShopWebService {
                UriTemplate = "inspectionremove")]
     public bool DeleteInspection(string woNumber) {
       Session session = Session.Validate();
+      session.ValidateAction(SecurityWorker.ActionType.Modify);
       if (String.IsNullOrEmpty(woNumber)) {
         throw new WebFaultException<WinMobileFault>(new WinMobileFault("Cannot remove inspection without a number."), HttpStatusCode.BadRequest);
       }
@@ -163,6 +164,7 @@ namespace AutoShopWebService {
                UriTemplate = "inspectionremoveV2")]
     public bool DeleteInspectionV2(string woNumber, int inspectNum) {
       Session session = Session.Validate();
+      session.ValidateAction(SecurityWorker.ActionType.Modify);
       if (String.IsNullOrEmpty(woNumber)) {
         throw new WebFaultException<WinMobileFault>(new WinMobileFault("Cannot remove inspection without a number."),
           HttpStatusCode.BadRequest);

@@ -87,12 +87,12 @@ namespace AutoShopWebService
             var newSublet = (Sublet)newJob;
             newSublet.PrepareInfoForSave();
 
-            var cmdText = "UPDATE Subs SET SuppID = ?, Description = ?, Amount = ?, TaskID = ?, DetailedDesc = ?, Cost = ? WHERE OrderNumber = ? AND TaskID = ?";
+            var cmdText = "UPDATE Subs SET SuppID = ?, Description = ?, Amount = ?, TaskID = ?, DetailedDesc = ?, Cost = ?, Tax = ? WHERE OrderNumber = ? AND TaskID = ?";
             // When the job number is unchanged, the extra clause makes the row count zero if
             // nothing differs, so the return value reports a real change. When moving to another
             // job the row is always rewritten.
             if (newJobId == JobId) {
-                cmdText += " AND (SuppID <> ? OR Description <> ? OR Amount <> ? OR DetailedDesc <> ? OR Cost <> ?)";
+                cmdText += " AND (SuppID <> ? OR Description <> ? OR Amount <> ? OR DetailedDesc <> ? OR Cost <> ? OR Tax <> ?)";
             }
 
             using (var cmd = new OleDbCommand(cmdText, dbContext.WOConn, dbContext.WOTrans))
@@ -103,11 +103,12 @@ namespace AutoShopWebService
                 cmd.Parameters.AddWithValue("TaskID", newJobId);
                 cmd.Parameters.AddWithValue("DetailedDesc", newSublet.DetailedDesc ?? "");
                 cmd.Parameters.AddWithValue("Cost", newSublet.Cost);
+                cmd.Parameters.AddWithValue("Tax", newSublet.LaborTaxable);
                 // The WHERE looks up the old row by the new sublet's JobId, so the caller must
                 // pass newJob with the original TaskID still set.
                 cmd.Parameters.AddWithValue("OrderNumber", woNumber);
                 cmd.Parameters.AddWithValue("TaskID", newSublet.JobId);
-                // These five repeat the SET values for the inequality test and must match the
+                // These six repeat the SET values for the inequality test and must match the
                 // order of the added clause.
                 if (newJobId == JobId) {
                     cmd.Parameters.AddWithValue("SuppID", newSublet.LinkedVendor == null ? newSublet.SuppID : newSublet.LinkedVendor.VendorId);
@@ -115,6 +116,7 @@ namespace AutoShopWebService
                     cmd.Parameters.AddWithValue("Amount", newSublet.Price);
                     cmd.Parameters.AddWithValue("DetailedDesc", newSublet.DetailedDesc ?? "");
                     cmd.Parameters.AddWithValue("Cost", newSublet.Cost);    //just test for these
+                    cmd.Parameters.AddWithValue("Tax", newSublet.LaborTaxable);
                 }
                 hasChangedSublet |= cmd.ExecuteNonQuery() > 0;
             }

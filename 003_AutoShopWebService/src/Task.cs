@@ -217,7 +217,7 @@ namespace AutoShopWebService
                 cmd.CommandType = System.Data.CommandType.Text;
                 cmd.Parameters.AddWithValue("TaskID", newJobId);
                 cmd.Parameters.AddWithValue("TaskDescription", newTask.Name);
-                cmd.Parameters.AddWithValue("DetailedDesc", newTask.DetailedDesc);
+                cmd.Parameters.AddWithValue("DetailedDesc", newTask.DetailedDesc ?? "");
                 cmd.Parameters.AddWithValue("EstHours", newTask.LaborHours);
                 cmd.Parameters.AddWithValue("Rate", newTask.LaborRate);                                
                 cmd.Parameters.AddWithValue("OrderNumber", woNumber);
@@ -227,7 +227,7 @@ namespace AutoShopWebService
                 if (newJobId == JobId) 
                 {  
                     cmd.Parameters.AddWithValue("TaskDescription", newTask.Name);                    
-                    cmd.Parameters.AddWithValue("DetailedDesc", newTask.DetailedDesc);                    
+                    cmd.Parameters.AddWithValue("DetailedDesc", newTask.DetailedDesc ?? "");                    
                     cmd.Parameters.AddWithValue("EstHours", newTask.LaborHours);
                     cmd.Parameters.AddWithValue("Rate", newTask.LaborRate);
                 }

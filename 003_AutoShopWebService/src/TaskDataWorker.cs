@@ -41,10 +41,11 @@ namespace AutoShopWebService
                     cmd.Parameters.AddWithValue("TaskDescription", "%" + description + "%");
 					using (var reader = cmd.ExecuteReader())
 					{
-				        // Reading stops at 25 rows or at the first row Task.IsValidReader rejects,
-				        // so any matching rows after a rejected one are never returned.
-				        while (tasks.Count < 25 && reader.Read() && Task.IsValidReader(reader))
+				        // Reading stops at 25 tasks; a row Task.IsValidReader rejects is skipped.
+				        while (tasks.Count < 25 && reader.Read())
 					    {
+					        if (!Task.IsValidReader(reader))
+					            continue;
 					        var newTask = new Task(reader, priceType, true);
                             newTask.PopulatePartsForStandardTask(priceField);
 					        tasks.Add(newTask);

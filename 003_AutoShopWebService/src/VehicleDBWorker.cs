@@ -189,7 +189,7 @@ namespace AutoShopWebService
                                     INNER JOIN Customer c on a.CustID = c.CustID)
                                     LEFT OUTER JOIN Attachments att on att.Reference = 'AU' + a.AutoID
                                 WHERE " + cmdMid + @" AND a.ProfileType <> 'X' AND c.Type <> 'X'
-                                ORDER BY c.Name ASC, att.DateAdded DESC";
+                                ORDER BY c.Name ASC, a.AutoID, att.DateAdded DESC";
          }
          else
          {

@@ -202,6 +202,7 @@ namespace AutoShopWebService
                     UriTemplate = "vehicleupload" )]
         public string UploadVehicle(Vehicle vehicle)
         {
+            Session session = Session.Validate();
             return vehicle.Save() + Globals.IdDelimiter + vehicle.Customer.CustomerId;
         }
 

@@ -217,10 +217,11 @@ namespace AutoShopWebService
             // that prefix.
             VendorId = GetNewSuppId(dbContext);
 
-				// CustID is not inserted here. SetTaxStatus links it afterwards through
-				// UpdateCustId, on a separate connection after this commit.
-				string query = @"INSERT INTO Supplier (SupplierName,SuppID,Address1,Address2,City,State,Zip,Phone,Contact,FAX,Comments,AcctNo)
-                                    VALUES(?,?,?,?,?,?,?,?,?,?,?,?)";
+				// CustID is inserted as given. For a vendor with no customer yet, SetTaxStatus links
+				// the new one afterwards through UpdateCustId, on a separate connection after this
+				// commit.
+				string query = @"INSERT INTO Supplier (SupplierName,SuppID,Address1,Address2,City,State,Zip,Phone,Contact,FAX,Comments,AcctNo,CustID)
+                                    VALUES(?,?,?,?,?,?,?,?,?,?,?,?,?)";
 
 				using(OleDbCommand cmd = new OleDbCommand(query, shopDataConn, trans))
 				{
@@ -237,6 +238,7 @@ namespace AutoShopWebService
 					cmd.Parameters.AddWithValue("FAX", Fax);
 					cmd.Parameters.AddWithValue("Comments", Comments);
 					cmd.Parameters.AddWithValue("AcctNo", AccountNumber ?? "");
+					cmd.Parameters.AddWithValue("CustID", CustId ?? "");
 
 					cmd.ExecuteNonQuery();
 					dbContext.Commit();
@@ -486,7 +488,8 @@ namespace AutoShopWebService
 				Comments = Regex.Replace(Comments, @"(?<!\r)\n", "\r\n");   // for \n (if it's not already \r\n)
 				Comments = Regex.Replace(Comments, @"\r(?!\n)", "\r\n");    // for \r (if it's not already \r\n)
 			}
-			if(!string.IsNullOrEmpty(Email) && Email.Trim().Length > 0)
+			// An Update that falls back to Save prepares twice; the marker is attached only once.
+			if(!string.IsNullOrEmpty(Email) && Email.Trim().Length > 0 && !Comments.EndsWith("]eMail:" + Email.Trim()))
 			{
 				// Re-attaches the email behind the marker so that the reader constructor can split
 				// it off again.

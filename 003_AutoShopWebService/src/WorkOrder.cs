@@ -334,7 +334,7 @@ namespace AutoShopWebService
                 comm.CommandType = CommandType.Text;
                 // Parameters are positional and must match Mileage, RepairInst, then OrderNumber.
                 comm.Parameters.AddWithValue("Mileage", vehicle.Odometer);
-                comm.Parameters.AddWithValue("RepairInst", RepairInstructions);
+                comm.Parameters.AddWithValue("RepairInst", RepairInstructions ?? string.Empty);
                 comm.Parameters.AddWithValue("OrderNumber", WONumber);
                 comm.ExecuteNonQuery();
             }
@@ -630,14 +630,13 @@ namespace AutoShopWebService
             if (shouldOverride)
             {
                 var ours = GetOurLockFileText(session);
-                // If this session already holds the lock, _lockedStatus is left unchanged.
+                // The file is rewritten only when another session holds the lock, in code page
+                // 1252 like a new lock; either way this session holds it afterwards.
                 if (!LockedBy.Equals(ours))
                 {
-                    // Override writes with the default encoding, while new locks are written as
-                    // code page 1252.
-                    File.WriteAllText(filePath, ours);
-                    _lockedStatus = LockedType.SelfLocked;
+                    WriteCurrentLockFile(filePath, ours);
                 }
+                _lockedStatus = LockedType.SelfLocked;
             }
             else
             {
@@ -668,7 +667,7 @@ namespace AutoShopWebService
 		    var filePaths = Directory.EnumerateFiles(Globals.DataPath, "*.?&&")
                 .Select(f => Path.GetFileName(f))
                 .Where(f => f.Length == 12) //Mobile filename length
-                .Where(f => decimal.TryParse(f.Substring(0,10), out var dummy))
+                .Where(f => decimal.TryParse(f.Remove(8, 1).TrimEnd('&'), out var dummy)) //the wo number without its separator and padding
                 .ToList(); //take any because of rules above will only be our lock files
             // A lock file that cannot be read or deleted is logged and skipped, so cleanup never
             // blocks taking the lock.

@@ -14,6 +14,8 @@ namespace AutoShopWebService
     public class WorkOrderService : IWorkOrderService
     {
         private static readonly log4net.ILog log = Logger.GetLog(typeof(WorkOrderService));
+        // Saves running side by side take turns at Mobile.log and Mobile.LastChange.
+        private static readonly object saveLogLock = new object();
         
         /// <summary>
         /// Releases any locks this session holds on the specified work order.
@@ -96,7 +98,9 @@ namespace AutoShopWebService
             woNumber = woNumber.PadLeft(9, '0');
             WorkOrderDBWorker dataWorker = new WorkOrderDBWorker();
             WorkOrder workOrder = dataWorker.GetWorkOrder(woNumber);
-            workOrder.LinkedInspection = Inspection.GetLinkedWOInspections(woNumber, session).FirstOrDefault();
+            // A missing order returns null, as GetWorkOrder does.
+            if (workOrder != null)
+                workOrder.LinkedInspection = Inspection.GetLinkedWOInspections(woNumber, session).FirstOrDefault();
             return workOrder;
         }
 
@@ -331,19 +335,22 @@ namespace AutoShopWebService
             // file is written for a failed save.
             string result = SaveWO(session, workOrder, vehicle);
             
-            using (StreamWriter sw = File.AppendText(Path.Combine(Globals.DataPath, "Mobile.log")))
+            lock (saveLogLock)
             {
-                // One line is appended per save that returns a result. It holds the local time,
-                // the device's Duid, the save result and the job counts. A save that throws writes
-                // nothing here.
-                string record = DateTime.Now.ToString() + " - " + session.Duid + " - " + result + " - " + taskCount + " task(s) - " + partCount + " part(s) - " + subletCount + " sublet(s)";
-                sw.WriteLine(record);
-            }
+                using (StreamWriter sw = File.AppendText(Path.Combine(Globals.DataPath, "Mobile.log")))
+                {
+                    // One line is appended per save that returns a result. It holds the local time,
+                    // the device's Duid, the save result and the job counts. A save that throws writes
+                    // nothing here.
+                    string record = DateTime.Now.ToString() + " - " + session.Duid + " - " + result + " - " + taskCount + " task(s) - " + partCount + " part(s) - " + subletCount + " sublet(s)";
+                    sw.WriteLine(record);
+                }
             
-            // Creating the file with an empty using block leaves an empty Mobile.LastChange
-            // marker. File.Create truncates an existing file, so it is rewritten after every save
-            // attempt that returns.
-            using (File.Create(Path.Combine(Globals.DataPath, "Mobile.LastChange"))) {}
+                // Creating the file with an empty using block leaves an empty Mobile.LastChange
+                // marker. File.Create truncates an existing file, so it is rewritten after every save
+                // attempt that returns.
+                using (File.Create(Path.Combine(Globals.DataPath, "Mobile.LastChange"))) {}
+            }
             return result;
         }
 

@@ -1,8 +1,9 @@
 // Stand-in for System.Data.OleDb with the Jet/ACE provider, which cannot be had here: each Access
 // database is a SQLite file at the same path, opened through Mono.Data.Sqlite. Only the classes and
 // members the code calls are here. The connection string's DATA SOURCE is used; Provider, password
-// and Mode are ignored. Jet's SQL is turned into SQLite's (TOP n, 'text' + column, LEFT), ? parameters
-// bind by position, date text is bound as a date, and columns keep Jet's names and types.
+// and Mode are ignored. Jet's SQL is turned into SQLite's (TOP n, 'text' + column, @@IDENTITY, LEFT),
+// ? parameters bind by position (a null value is refused, as Jet does), date text is bound as a date,
+// and columns keep Jet's names and types.
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -159,12 +160,18 @@ namespace System.Data.OleDb
             SqliteCommand command = new SqliteCommand(ToSqlite(sql), Connection.Inner);
             if (Transaction != null)
                 command.Transaction = Transaction.Inner;
-            foreach (OleDbParameter parameter in Parameters)
-                command.Parameters.Add(new SqliteParameter { Value = ToSqliteValue(parameter.Value) });
+            for (int i = 0; i < Parameters.Count; i++)
+            {
+                // Jet takes DBNull.Value for NULL; a null value counts as a parameter left unset.
+                if (Parameters[i].Value == null)
+                    throw new InvalidOperationException("Parameter ?_" + (i + 1) + " has no default value.");
+                command.Parameters.Add(new SqliteParameter { Value = ToSqliteValue(Parameters[i].Value) });
+            }
             return command;
         }
 
-        /// <summary>Jet's dialect as SQLite takes it: TOP n becomes LIMIT n, text + text becomes ||, LEFT becomes substr.</summary>
+        /// <summary>Jet's dialect as SQLite takes it: TOP n becomes LIMIT n, text + text becomes ||, @@IDENTITY
+        /// becomes the connection's last inserted row id, LEFT becomes substr.</summary>
         internal static string ToSqlite(string sql)
         {
             sql = sql.Trim().TrimEnd(';');
@@ -173,6 +180,7 @@ namespace System.Data.OleDb
                 sql = "SELECT " + sql.Substring(top.Length) + " LIMIT " + top.Groups[1].Value;
             sql = Regex.Replace(sql, @"('[^']*')\s*\+", "$1 ||");
             sql = Regex.Replace(sql, @"\+\s*('[^']*')", "|| $1");
+            sql = Regex.Replace(sql, @"@@IDENTITY", "last_insert_rowid()", RegexOptions.IgnoreCase);
             return Regex.Replace(sql, @"\bLEFT\s*\(([^,()]+),", "substr($1,1,", RegexOptions.IgnoreCase);
         }
 
@@ -186,7 +194,7 @@ namespace System.Data.OleDb
                     || DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.NoCurrentDateDefault, out date))
                     return date.Year == 1 ? new DateTime(1899, 12, 30) + date.TimeOfDay : date;
             }
-            return value ?? DBNull.Value;
+            return value;
         }
 
         public void Dispose() { }

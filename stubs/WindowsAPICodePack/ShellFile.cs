@@ -5,7 +5,7 @@ using System.Drawing;
 
 namespace Microsoft.WindowsAPICodePack.Shell
 {
-    public class ShellFile
+    public class ShellFile : System.IDisposable
     {
         private readonly string path;
 
@@ -23,6 +23,9 @@ namespace Microsoft.WindowsAPICodePack.Shell
         {
             get { return new ShellThumbnail(path); }
         }
+
+        /// <summary>Holds no shell object here, so there is nothing to release.</summary>
+        public void Dispose() { }
     }
 
     public class ShellThumbnail

@@ -20,6 +20,9 @@ namespace BackEnd.Tests
 
         public DataFolder()
         {
+            // A new folder, without the lock and request files of an earlier run.
+            if (Directory.Exists(FullPath))
+                Directory.Delete(FullPath, true);
             Run("bash", Path.Combine(Root, "003_AutoShopWebService", "Data", "make-data.sh") + " \"" + FullPath + "\"");
             // The shop program's executable tells the database version (7.2: files on vehicles).
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "garsavo1024.exe"), Path.Combine(FullPath, "garsavo1024.exe"), true);

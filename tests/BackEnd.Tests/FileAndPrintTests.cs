@@ -1,11 +1,13 @@
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.ServiceModel.Web;
 using System.Text;
+using System.Threading;
 using AutoShopWebService;
 using Xunit;
 
@@ -60,6 +62,12 @@ namespace BackEnd.Tests
             Assert.Equal("Rear bumper", files.GetFileListByVehicle("SMIT002").Single(f => f.FileId == fileId).FileDescription);
             Assert.True(files.DeleteFile(rear));
             Assert.DoesNotContain(files.GetFileListByVehicle("SMIT002"), f => f.FileId == fileId);
+
+            // Files with a four-letter extension each get a name of their own.
+            long first = streaming.UploadFile(Upload("{\"VehicleId\":\"SMIT002\",\"Ext\":\"JPEG\",\"FileId\":20010}", Jpeg(20, 10)));
+            streaming.UploadFile(Upload("{\"VehicleId\":\"SMIT002\",\"Ext\":\"JPEG\",\"FileId\":20011}", Jpeg(10, 20)));
+            using (Image firstImage = Image.FromStream(new MemoryStream(((MemoryStream)streaming.DownloadFile(files.GetFileListByVehicle("SMIT002").Single(f => f.FileId == first))).ToArray().Skip(8).ToArray())))
+                Assert.Equal(20, firstImage.Width);
         }
 
         [Fact]
@@ -82,6 +90,14 @@ namespace BackEnd.Tests
             string request = File.ReadAllText(Path.Combine(DataFolder.FullPath, "000001000.do"));
             Assert.Contains("EMAIL=a@b.c" + Environment.NewLine + "EMAILMSG=Your invoice", request);
             Assert.Equal("5000", service.CheckStatus("000001000"));
+            // A message of two lines stays on its one line of the request.
+            service.ProcessWO("000001000", "email", "a@b.c", "Your car is ready.\r\nThanks, Tom");
+            Assert.Equal("EMAILMSG=Your car is ready. Thanks, Tom", File.ReadAllLines(Path.Combine(DataFolder.FullPath, "000001000.do"))[2]);
+            // A server that writes dates day first.
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("en-GB");
+            try { Assert.Equal(5000, service.ProcessWO("000001000", "print", null, null)); }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
 
             service.ProcessInspection("000001001", "print", 2, null, null);
             Assert.Contains("PRINTINSP" + Environment.NewLine + "INSPNUM=2", File.ReadAllText(Path.Combine(DataFolder.FullPath, "000001001.do")));

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.ServiceModel.Web;
@@ -75,11 +76,52 @@ namespace BackEnd.Tests
         }
 
         [Fact]
-        public void SavingAnInspectionNeedsTheInspectionRight()
+        public void SavingOrRemovingAnInspectionNeedsTheInspectionRight()
         {
-            DataFolder.SignIn("writer", "pw");
+            string woNumber = NewOrder("insp-2");
+            service.SaveInspection(FilledTemplate(woNumber));
+            DataFolder.SignIn("writer", "pw", "insp-2");
             Inspection inspection = FilledTemplate("SMIT002");
             Assert.Equal(HttpStatusCode.Forbidden, Assert.Throws<WebFaultException<WinMobileFault>>(() => service.SaveInspection(inspection)).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, Assert.Throws<WebFaultException<WinMobileFault>>(() => service.DeleteInspection(woNumber)).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, Assert.Throws<WebFaultException<WinMobileFault>>(() => service.DeleteInspectionV2(woNumber, 1)).StatusCode);
+            Assert.NotNull(service.GetInspectionByWONumberAndInspectNum(woNumber, 1));
+        }
+
+        [Fact]
+        public void AddingTheOrdersInspectionAgainKeepsItsPictures()
+        {
+            string woNumber = NewOrder("insp-3");
+            Inspection inspection = FilledTemplate(woNumber);
+            inspection.Items.ForEach(i => i.WONumber = i.ItemFile.WONumber = i.Icon.WONumber = woNumber);
+            inspection.Items[0].WasFileAdded = true;
+            inspection.Items[0].ItemFile.IsEmpty = false;
+            service.SaveInspection(inspection);
+            string picture = Path.Combine(Globals.AttachmentsPath, service.GetInspectionByWONumberAndInspectNum(woNumber, 1).Items[0].ItemFile.Filename);
+            Assert.True(File.Exists(picture));
+
+            // The device sends the same inspection again, say after a timeout, its picture already uploaded.
+            inspection.Items[0].WasFileAdded = false;
+            service.SaveInspection(inspection);
+            Assert.True(File.Exists(picture));
+        }
+
+        [Fact]
+        public void InspectionIsReadFromAnOrderDatabaseWithoutInspectionNumbers()
+        {
+            string woNumber = NewOrder("insp-4");
+            service.SaveInspection(FilledTemplate(woNumber));
+            string database = Path.Combine(DataFolder.FullPath, "W_Orders.mdb");
+            File.Copy(database, database + ".bak", true);
+            try
+            {
+                DataFolder.Sql("W_Orders", "ALTER TABLE Inspection DROP COLUMN InspectNum");
+                Assert.Equal(2, service.GetInspectionByWONumberAndInspectNum(woNumber, 1).Items[0].Status);
+            }
+            finally
+            {
+                File.Copy(database + ".bak", database, true);
+            }
         }
     }
 }

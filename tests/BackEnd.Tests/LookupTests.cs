@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.ServiceModel.Web;
@@ -30,6 +31,13 @@ namespace BackEnd.Tests
             Assert.Equal("SMIT002", Assert.Single(service.GetVehicles(null, null, null, "0100", null)).VehicleId);
             Assert.Empty(service.GetVehicles(null, null, null, null, "FLEET9"));
             Assert.Empty(service.GetVehicles(null, null, null, null, null));
+
+            // A customer with two vehicles whose attachments were added turn about.
+            DataFolder.Sql("AutoShop", "INSERT INTO Customer (CustID, Name, HomePhone, Type) VALUES ('QUIL001', 'Quill', '555-0900', 'R');" +
+                "INSERT INTO Automobile (AutoID, CustID, AutoVIN, AutoMake, ProfileType) VALUES ('QUIL002', 'QUIL001', 'Q1', 'Ford', '1'), ('QUIL003', 'QUIL001', 'Q2', 'Kia', '1');" +
+                "INSERT INTO Attachments (DateAdded, [Description], Reference, AttachType, FileName) VALUES ('2026-02-03 00:00:00', 'a', 'AUQUIL002', 'JPG', 'q1.jpg'), " +
+                "('2026-02-02 00:00:00', 'b', 'AUQUIL003', 'JPG', 'q2.jpg'), ('2026-02-01 00:00:00', 'c', 'AUQUIL002', 'JPG', 'q3.jpg')");
+            Assert.Equal(new[] { "QUIL002:a,c", "QUIL003:b" }, service.GetVehicles(null, null, "Quill", null, null).Select(v => v.VehicleId + ":" + string.Join(",", v.Files.Select(f => f.FileDescription))));
         }
 
         [Fact]
@@ -59,6 +67,11 @@ namespace BackEnd.Tests
         public void CitiesForZipComeAfterTheState()
         {
             Assert.Equal(new[] { "IL", "Springfield", "Capital City" }, new VehicleService().GetCitiesState("62701"));
+            // The shop program's command line ends with the store-id switch.
+            string commandLine = Path.Combine(DataFolder.FullPath, "lastCmd.dat");
+            File.WriteAllText(commandLine, "GARSAVO.EXE /S:\r\n");
+            try { Assert.Equal(new[] { "IL", "Springfield", "Capital City" }, new VehicleService().GetCitiesState("62701")); }
+            finally { File.Delete(commandLine); }
         }
 
         [Fact]
@@ -72,6 +85,9 @@ namespace BackEnd.Tests
             Assert.Equal("NEW7001", ids[0]);
             Assert.Equal("JONE001", ids[1]);
             Assert.Equal("HONDA", new VehicleService().GetVehicles(null, "NEW 77", null, null, null)[0].Make);
+
+            DataFolder.Request(null, "device-1");
+            Assert.Equal(HttpStatusCode.Unauthorized, Assert.Throws<WebFaultException<WinMobileFault>>(() => new VehicleService().UploadVehicle(vehicle)).StatusCode);
         }
 
         [Fact]
@@ -100,6 +116,13 @@ namespace BackEnd.Tests
             string[] ids = service.SetTaxStatus(service.GetVendorById(vendorId)).Split(Globals.IdDelimiter);
             Assert.Equal(vendorId, ids[0]);
             Assert.Equal(ids[1], service.GetVendorById(vendorId).CustId);
+
+            // A new vendor that is already a customer keeps that link.
+            vendorId = service.UploadVendor(DataFolder.Json<Vendor>("{\"VendorId\":\"0000000\",\"Name\":\"Smith Tow\",\"City\":\"X\",\"State\":\"IL\",\"Zip\":\"1\",\"Phone\":\"1\",\"Contact\":\"S\",\"CustId\":\"SMIT001\",\"WarrantyTaxStatus\":3}")).Split(Globals.IdDelimiter)[0];
+            Assert.Equal("SMIT001", service.GetVendorById(vendorId).CustId);
+            // An update of a vendor that is no longer there saves it as new, with its email once.
+            vendorId = service.UploadVendor(DataFolder.Json<Vendor>("{\"VendorId\":\"GONE001\",\"Name\":\"Bolt\",\"City\":\"X\",\"State\":\"IL\",\"Zip\":\"1\",\"Phone\":\"1\",\"Contact\":\"B\",\"Comments\":\"Call first\",\"Email\":\"bolt@shop.example\",\"WarrantyTaxStatus\":3}")).Split(Globals.IdDelimiter)[0];
+            Assert.Equal("bolt@shop.example", service.GetVendorById(vendorId).Email);
         }
 
         [Fact]

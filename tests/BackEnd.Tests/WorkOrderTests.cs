@@ -68,13 +68,17 @@ namespace BackEnd.Tests
             string woNumber = service.SaveWorkOrder(Order("-1", 1, TaskJson, SubletJson), NewVehicle("WO2", "Green"));
             WorkOrder loaded = service.GetWorkOrder(woNumber);
 
-            string changedTask = TaskJson.Replace("\"LaborHours\":\"1.5\"", "\"LaborHours\":\"2\"");
+            // The task comes without its detailed description, the order without repair instructions.
+            string changedTask = TaskJson.Replace("\"LaborHours\":\"1.5\"", "\"LaborHours\":\"2\"").Replace("\"DetailedDesc\":\"Pads\",", "");
             string added = TaskJson.Replace("\"JobId\":1", "\"JobId\":9").Replace("Brakes", "Rotate tires").Replace(",\"Parts\":[{", ",\"X\":[{");
-            Assert.Equal(woNumber, service.SaveWorkOrder(Order(woNumber, 2, changedTask, added), service.GetWorkOrderWithVehicle(woNumber)[1] as Vehicle));
+            WorkOrder order = Order(woNumber, 2, changedTask, SubletJson.Replace("\"LaborTaxable\":\"N\"", "\"LaborTaxable\":\"L\""), added);
+            order.RepairInstructions = null;
+            Assert.Equal(woNumber, service.SaveWorkOrder(order, service.GetWorkOrderWithVehicle(woNumber)[1] as Vehicle));
 
             WorkOrder saved = service.GetWorkOrder(woNumber);
-            Assert.Equal(new[] { "Brakes", "Rotate tires" }, saved.Jobs.Select(j => j.Name));
+            Assert.Equal(new[] { "Brakes", "Alignment", "Rotate tires" }, saved.Jobs.Select(j => j.Name));
             Assert.Equal("2", ((Task)saved.Jobs[0]).LaborHours);
+            Assert.Equal("L", ((Sublet)saved.Jobs[1]).LaborTaxable);
             Assert.Equal(0m, saved.Total);
         }
 
@@ -118,6 +122,7 @@ namespace BackEnd.Tests
             Assert.Equal(HttpStatusCode.Forbidden, fault("9001"));
             Assert.Equal(HttpStatusCode.Forbidden, fault("9002"));
             Assert.Null(service.GetWorkOrder("777777777"));
+            Assert.Null(service.GetWorkOrderWithInspection("777777777"));
         }
 
         [Fact]
@@ -150,6 +155,28 @@ namespace BackEnd.Tests
             service.ReleaseWorkOrderLock(woNumber);
             DataFolder.SignIn(duid: "lock-a");
             Assert.Equal(1, service.GetWorkOrder(woNumber).LockedStatus);
+
+            // An employee whose name is not plain ASCII overrides the lock and saves.
+            DataFolder.Sql("AutoShop", "INSERT INTO Employees (NickName, Name, IDNumber, Password, Security, Status) VALUES ('rené', 'René', '555-55-5555', 'pw', 4, '1')");
+            Vehicle vehicle = service.GetWorkOrderWithVehicle(woNumber)[1] as Vehicle;
+            DataFolder.SignIn("rené", "pw", "lock-c");
+            service.OverwriteWorkOrderLock(woNumber);
+            Assert.Equal(woNumber, service.SaveWorkOrder(Order(woNumber, 3, TaskJson), vehicle));
+        }
+
+        [Fact]
+        public void OpeningAnOrderReleasesTheDevicesLockOnAnEstimate()
+        {
+            DataFolder.SignIn(duid: "lock-d");
+            string woNumber = service.SaveWorkOrder(Order("-1", 1, TaskJson), NewVehicle("WO7", "Teal"));
+            WorkOrder estimate = Order("-1", 2, TaskJson);
+            estimate.Status = WorkOrder.EstimateStatus;
+            string estimateNumber = service.SaveWorkOrder(estimate, NewVehicle("WO8", "Plum"));
+            service.GetWorkOrder(estimateNumber);
+            service.GetWorkOrder(woNumber);
+
+            DataFolder.SignIn(duid: "lock-e");
+            Assert.Equal(1, service.GetWorkOrder(estimateNumber).LockedStatus);
         }
 
         [Fact]
