@@ -227,21 +227,23 @@ namespace DalroVik
 
         internal static string RunProc(string filename, string command)
         {
-            Process proc = new Process();
-            proc.StartInfo.RedirectStandardOutput = true;
-            proc.StartInfo.UseShellExecute = false;
-            proc.StartInfo.CreateNoWindow = true;
-            proc.StartInfo.FileName = filename;
-            proc.StartInfo.Arguments = command;
-            // A failed start returns the error text in place of the output, so callers cannot tell
-            // the two apart by type.
-            try { proc.Start(); }
-            catch (Exception ex) { return ex.Message + ex.StackTrace; }
-            // Output is read to the end before waiting; waiting first can block once the
-            // redirected output buffer fills.
-            string result = proc.StandardOutput.ReadToEnd();
-            proc.WaitForExit();
-            return result;
+            using (Process proc = new Process())
+            {
+                proc.StartInfo.RedirectStandardOutput = true;
+                proc.StartInfo.UseShellExecute = false;
+                proc.StartInfo.CreateNoWindow = true;
+                proc.StartInfo.FileName = filename;
+                proc.StartInfo.Arguments = command;
+                // A failed start returns the error text in place of the output, so callers cannot tell
+                // the two apart by type.
+                try { proc.Start(); }
+                catch (Exception ex) { return ex.Message + ex.StackTrace; }
+                // Output is read to the end before waiting; waiting first can block once the
+                // redirected output buffer fills.
+                string result = proc.StandardOutput.ReadToEnd();
+                proc.WaitForExit();
+                return result;
+            }
         }
 
         internal static int GetSSLPort()
@@ -257,16 +259,19 @@ namespace DalroVik
         
         internal static string GetSSLPortFromIIS()
         {
-            Process proc = new Process();
-            proc.StartInfo.UseShellExecute = false;
-            proc.StartInfo.CreateNoWindow = true;
-            proc.StartInfo.RedirectStandardOutput = true;
-            proc.StartInfo.FileName = Environment.ExpandEnvironmentVariables(@"%systemroot%\System32\inetsrv\appcmd.exe");
-            proc.StartInfo.Arguments = @"list sites ""Ixdera""";
-            try { proc.Start(); }
-            catch (Exception ex) { System.Windows.Forms.MessageBox.Show(ex.Message + ex.StackTrace); return ""; }
-            string result = proc.StandardOutput.ReadToEnd();
-            proc.WaitForExit();
+            string result;
+            using (Process proc = new Process())
+            {
+                proc.StartInfo.UseShellExecute = false;
+                proc.StartInfo.CreateNoWindow = true;
+                proc.StartInfo.RedirectStandardOutput = true;
+                proc.StartInfo.FileName = Environment.ExpandEnvironmentVariables(@"%systemroot%\System32\inetsrv\appcmd.exe");
+                proc.StartInfo.Arguments = @"list sites ""Ixdera""";
+                try { proc.Start(); }
+                catch (Exception ex) { System.Windows.Forms.MessageBox.Show(ex.Message + ex.StackTrace); return ""; }
+                result = proc.StandardOutput.ReadToEnd();
+                proc.WaitForExit();
+            }
             
             // Output without a bindings section means the site was not listed, and the method
             // falls through to the error text.
@@ -293,9 +298,12 @@ namespace DalroVik
             startInfo.CreateNoWindow = true;
             startInfo.RedirectStandardOutput = true;            
 
-            var proc = Process.Start(startInfo);
-            string result = proc.StandardOutput.ReadToEnd();
-            proc.WaitForExit();
+            string result;
+            using (var proc = Process.Start(startInfo))
+            {
+                result = proc.StandardOutput.ReadToEnd();
+                proc.WaitForExit();
+            }
 
             string[] output = result.Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
             foreach (string line in output)

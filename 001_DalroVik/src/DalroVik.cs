@@ -16,7 +16,7 @@ namespace DalroVik
     {
         private static readonly ILog log = Logger.GetLog(typeof(SetupUtilities));
         private const string VersionsFilename = "MobileVersions.txt";
-        private const string UpdaterFilesHttpBase = "http://www.updates.example/UserFiles/";
+        private const string UpdaterFilesHttpBase = "https://www.updates.example/UserFiles/";
         private const string AutoUpdateFilesPath = "AutoUpdate";
 
         // Update installer to latest version if different
@@ -59,7 +59,7 @@ namespace DalroVik
                         }
                     }
                 }
-                return new Version("0");
+                return new Version(0, 0);
             }
             catch (Exception ex)
             {
@@ -103,7 +103,7 @@ namespace DalroVik
                 installerStartInfo.UseShellExecute = true;
                 installerStartInfo.CreateNoWindow = true;
                 log.Info("Launching new installer");
-                Process.Start(installerStartInfo);
+                using (Process.Start(installerStartInfo)) { }
                 return true;
             }
             catch (Exception ex)

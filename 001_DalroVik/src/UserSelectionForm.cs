@@ -28,12 +28,15 @@ namespace DalroVik
 			List<String> users = new List<string>();		   
 		   //Query system for user accounts
 		   ObjectQuery query = new SelectQuery("Win32_UserAccount");
-		   ManagementObjectSearcher searcher = new ManagementObjectSearcher(query);
-
-		   foreach (ManagementObject queryObj in searcher.Get())
+		   using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
+		   using (ManagementObjectCollection results = searcher.Get())
 		   {
-			   // Only the account name is kept, without its domain.
-			   users.Add(queryObj["Name"].ToString());
+			   foreach (ManagementObject queryObj in results)
+			   {
+				   // Only the account name is kept, without its domain.
+				   using (queryObj)
+					   users.Add(queryObj["Name"].ToString());
+			   }
 		   }
 		   cmboUser.DataSource = users;
 		}
@@ -120,7 +123,7 @@ namespace DalroVik
 		}
 		private void btnTestWeb_Click(object sender, EventArgs e)
 		{
-		   System.Diagnostics.Process.Start("iexplore", _testURL);
+		   using (System.Diagnostics.Process.Start("iexplore", _testURL)) { }
 		}
 		#endregion
 

@@ -79,26 +79,29 @@ namespace AlmeLix
 
 		static string GetPort()
 		{
-			Process proc = new Process();
-			proc.StartInfo.UseShellExecute = false;
-			proc.StartInfo.CreateNoWindow = true;
-			proc.StartInfo.RedirectStandardOutput = true;
-			proc.StartInfo.FileName = Environment.ExpandEnvironmentVariables("%systemroot%\\System32\\inetsrv\\appcmd.exe");
-			proc.StartInfo.Arguments = "list sites \"Winworks\"";
-
-			try
+			string output;
+			using (Process proc = new Process())
 			{
-				proc.Start();
+				proc.StartInfo.UseShellExecute = false;
+				proc.StartInfo.CreateNoWindow = true;
+				proc.StartInfo.RedirectStandardOutput = true;
+				proc.StartInfo.FileName = Environment.ExpandEnvironmentVariables("%systemroot%\\System32\\inetsrv\\appcmd.exe");
+				proc.StartInfo.Arguments = "list sites \"Winworks\"";
+
+				try
+				{
+					proc.Start();
+				}
+				catch (Exception ex)
+				{
+					LogIt(ex.Message);
+					// An empty port makes the URL fall back to the default https port.
+					return "";
+				}		
+
+				output = proc.StandardOutput.ReadToEnd();
+				proc.WaitForExit();
 			}
-			catch (Exception ex)
-			{
-				LogIt(ex.Message);
-				// An empty port makes the URL fall back to the default https port.
-				return "";
-			}		
-
-			string output = proc.StandardOutput.ReadToEnd();
-			proc.WaitForExit();
 
 			// binding all in one line, comma separate list
 			// e.g.  netPipe/*, https/*:6544 (mapped)

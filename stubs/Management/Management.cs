@@ -19,7 +19,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private readonly ObjectQuery query;
 
@@ -28,17 +28,42 @@ namespace System.Management
             this.query = query;
         }
 
-        public IEnumerable<ManagementObject> Get()
+        public ManagementObjectCollection Get()
         {
             if (query.ClassName != "Win32_UserAccount")
                 throw new NotSupportedException(query.ClassName);
-            return File.ReadAllLines("/etc/passwd")
+            return new ManagementObjectCollection(File.ReadAllLines("/etc/passwd")
                 .Where(line => line.Contains(":"))
-                .Select(line => new ManagementObject(line.Split(':')[0]));
+                .Select(line => new ManagementObject(line.Split(':')[0])).ToList());
         }
+
+        public void Dispose() { }
     }
 
-    public class ManagementObject
+    /// <summary>The objects a query found; the file read holds nothing open, so Dispose has nothing to release.</summary>
+    public class ManagementObjectCollection : IEnumerable<ManagementObject>, IDisposable
+    {
+        private readonly List<ManagementObject> objects;
+
+        internal ManagementObjectCollection(List<ManagementObject> objects)
+        {
+            this.objects = objects;
+        }
+
+        public IEnumerator<ManagementObject> GetEnumerator()
+        {
+            return objects.GetEnumerator();
+        }
+
+        Collections.IEnumerator Collections.IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+
+        public void Dispose() { }
+    }
+
+    public class ManagementObject : IDisposable
     {
         private readonly string name;
 
@@ -56,6 +81,8 @@ namespace System.Management
                 return name;
             }
         }
+
+        public void Dispose() { }
     }
 
     public class ManagementException : Exception

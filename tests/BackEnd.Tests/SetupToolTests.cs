@@ -3,8 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Security.Authentication;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -110,9 +113,15 @@ namespace BackEnd.Tests
         [Fact]
         public void UpdateDownloadsTheInstallerOfANewerVersionInMobileVersions()
         {
-            // The update server, reached through a proxy on this machine that answers from a folder.
+            // The update server over https, reached through a proxy on this machine that answers from a
+            // folder, with a certificate for the server's name in the tool's own trust store.
             string served = NewFolder();
+            string trust = NewFolder();
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Svr_Typical.exe"), Path.Combine(served, "Svr_Typical.2.0.exe"));
+            DataFolder.Run("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -days 1 -subj /CN=www.updates.example -addext subjectAltName=DNS:www.updates.example", served);
+            DataFolder.Run("openssl", "pkcs12 -export -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 -in cert.pem -inkey key.pem -out cert.pfx -passout pass:", served);
+            DataFolder.Run("env", "XDG_CONFIG_HOME=" + trust + " cert-sync --user cert.pem", served);
+            X509Certificate2 certificate = new X509Certificate2(Path.Combine(served, "cert.pfx"), "");
             TcpListener proxy = new TcpListener(IPAddress.Loopback, 0);
             proxy.Start();
             new Thread(() =>
@@ -125,17 +134,34 @@ namespace BackEnd.Tests
                         using (TcpClient client = proxy.AcceptTcpClient())
                         using (NetworkStream stream = client.GetStream())
                         {
-                            string file = Path.Combine(served, (new StreamReader(stream).ReadLine() ?? "").Split(' ')[1].Split('/').Last());
-                            byte[] body = File.Exists(file) ? File.ReadAllBytes(file) : new byte[0];
-                            byte[] head = Encoding.ASCII.GetBytes((File.Exists(file) ? "HTTP/1.1 200 OK" : "HTTP/1.1 404 Not Found") + "\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
-                            stream.Write(head, 0, head.Length);
-                            stream.Write(body, 0, body.Length);
+                            try
+                            {
+                                StreamReader connect = new StreamReader(stream);
+                                bool tunnel = (connect.ReadLine() ?? "").StartsWith("CONNECT ");
+                                while (!string.IsNullOrEmpty(connect.ReadLine())) { }
+                                if (!tunnel)
+                                    continue;
+                                byte[] established = Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection established\r\n\r\n");
+                                stream.Write(established, 0, established.Length);
+                                using (SslStream tls = new SslStream(stream))
+                                {
+                                    tls.AuthenticateAsServer(certificate);
+                                    string file = Path.Combine(served, (new StreamReader(tls).ReadLine() ?? "").Split(' ')[1].Split('/').Last());
+                                    byte[] body = File.Exists(file) ? File.ReadAllBytes(file) : new byte[0];
+                                    byte[] head = Encoding.ASCII.GetBytes((File.Exists(file) ? "HTTP/1.1 200 OK" : "HTTP/1.1 404 Not Found") + "\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
+                                    tls.Write(head, 0, head.Length);
+                                    tls.Write(body, 0, body.Length);
+                                }
+                            }
+                            // A request that is no TLS tunnel, such as a plain http one, is closed unanswered.
+                            catch (IOException) { }
+                            catch (AuthenticationException) { }
                         }
                     }
                 }
                 catch (SocketException) { }
             }) { IsBackground = true }.Start();
-            string update = "http_proxy=http://127.0.0.1:" + ((IPEndPoint)proxy.LocalEndpoint).Port + " mono \"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DalroVik.exe") + "\" update";
+            string update = "XDG_CONFIG_HOME=" + trust + " http_proxy=http://127.0.0.1:" + ((IPEndPoint)proxy.LocalEndpoint).Port + " mono \"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DalroVik.exe") + "\" update";
 
             string older = NewFolder();
             File.WriteAllText(Path.Combine(served, "MobileVersions.txt"), "svr=1.0.0.0\r\n");
