@@ -32,34 +32,19 @@ namespace System.Management
         {
             if (query.ClassName != "Win32_UserAccount")
                 throw new NotSupportedException(query.ClassName);
-            return new ManagementObjectCollection(File.ReadAllLines("/etc/passwd")
+            ManagementObjectCollection found = new ManagementObjectCollection();
+            found.AddRange(File.ReadAllLines("/etc/passwd")
                 .Where(line => line.Contains(":"))
-                .Select(line => new ManagementObject(line.Split(':')[0])).ToList());
+                .Select(line => new ManagementObject(line.Split(':')[0])));
+            return found;
         }
 
         public void Dispose() { }
     }
 
     /// <summary>The objects a query found; the file read holds nothing open, so Dispose has nothing to release.</summary>
-    public class ManagementObjectCollection : IEnumerable<ManagementObject>, IDisposable
+    public class ManagementObjectCollection : List<ManagementObject>, IDisposable
     {
-        private readonly List<ManagementObject> objects;
-
-        internal ManagementObjectCollection(List<ManagementObject> objects)
-        {
-            this.objects = objects;
-        }
-
-        public IEnumerator<ManagementObject> GetEnumerator()
-        {
-            return objects.GetEnumerator();
-        }
-
-        Collections.IEnumerator Collections.IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
-        }
-
         public void Dispose() { }
     }
 
