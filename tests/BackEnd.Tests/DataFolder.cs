@@ -23,7 +23,7 @@ namespace BackEnd.Tests
             // A new folder, without the lock and request files of an earlier run.
             if (Directory.Exists(FullPath))
                 Directory.Delete(FullPath, true);
-            Run("bash", Path.Combine(Root, "003_AutoShopWebService", "Data", "make-data.sh") + " \"" + FullPath + "\"");
+            Run("bash", Path.Combine(Root, "AutoShopWebService", "Data", "make-data.sh") + " \"" + FullPath + "\"");
             // The shop program's executable tells the database version (7.2: files on vehicles).
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "garsavo1024.exe"), Path.Combine(FullPath, "garsavo1024.exe"), true);
             Sql("AutoShop", "INSERT INTO Employees (NickName, Name, IDNumber, Password, Security, Status) VALUES " +
@@ -109,7 +109,7 @@ namespace BackEnd.Tests
         /// <summary>A copy of the shipped ServerFiles site in the folder, its DataPath set to dataPath.</summary>
         public static void CopySite(string folder, string dataPath)
         {
-            Run("cp", "-r \"" + Path.Combine(Root, "003_AutoShopWebService", "ServerFiles") + "\" \"" + folder + "\"");
+            Run("cp", "-r \"" + Path.Combine(Root, "AutoShopWebService", "ServerFiles") + "\" \"" + folder + "\"");
             string config = Path.Combine(folder, "ServerFiles", "web.config");
             File.WriteAllText(config, File.ReadAllText(config).Replace("/srv/autoshop-data", dataPath));
         }

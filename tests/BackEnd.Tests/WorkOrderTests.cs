@@ -200,7 +200,7 @@ namespace BackEnd.Tests
             DataFolder.SignIn(duid: "history-1");
             string[] ids = service.SaveWorkOrderV2(Order("-1", 1, TaskJson), NewVehicle("HIS1", "Gold")).Split(Globals.IdDelimiter);
             File.Delete(Path.Combine(DataFolder.FullPath, "ARC2025.arc"));
-            DataFolder.Sql("ARC2025.arc", File.ReadAllText(Path.Combine(DataFolder.Root, "003_AutoShopWebService", "Data", "W_Orders.sql")));
+            DataFolder.Sql("ARC2025.arc", File.ReadAllText(Path.Combine(DataFolder.Root, "AutoShopWebService", "Data", "W_Orders.sql")));
             DataFolder.Sql("ARC2025.arc", "INSERT INTO Orders (OrderNumber, AutoID, EstWODate, Status, Total) VALUES ('000000500', ?, '2025-06-01 08:00:00', '4', 120.5);" +
                 "INSERT INTO Subs (OrderNumber, SuppID, Description, Amount, TaskID, Cost, Tax) VALUES ('000000500', 'NAPA001', 'Tow', 80, 2, 50, 'N')", ids[1]);
             DataFolder.Sql("MgmtData", "INSERT INTO Orders (OrderNumber, AutoID, Archive) VALUES ('000000500', ?, 'ARC2025 ')", ids[1]);
