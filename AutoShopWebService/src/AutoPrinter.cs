@@ -199,7 +199,7 @@ namespace AutoShopWebService
             }
             // "-1" is the number an order has before it is uploaded, so nothing exists yet to
             // print or email.
-            if (woNumber == "-1")
+            if (woNumber == Globals.NewWONumber)
             {
                 throw new WebFaultException<WinMobileFault>(new WinMobileFault("Cannot process new Work Orders. Upload the Work Order first."), HttpStatusCode.BadRequest);
             }            

@@ -26,7 +26,7 @@ namespace AutoShopWebService
         internal static AutoSummary GetEmptyAutoSummary()
         {
             // Uses the same "0000000" id that Vehicle treats as not yet saved.
-            return new AutoSummary() { AutoID = "0000000", FullVehicleDescription = "Vehicle not fully configured" };
+            return new AutoSummary() { AutoID = Globals.New7CharObjectId, FullVehicleDescription = "Vehicle not fully configured" };
         }
 
         internal static AutoSummary GetErrorAutoSummary()

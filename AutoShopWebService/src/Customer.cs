@@ -215,7 +215,7 @@ namespace AutoShopWebService
                 var dbTransaction = conn.BeginTransaction();
                 DBContext dbContext = new DBContext(conn, dbTransaction);
                 
-                if(vendor.CustId != "0000000")
+                if(vendor.CustId != Globals.New7CharObjectId)
                 {
                     using (OleDbCommand cmd = new OleDbCommand(sql, conn, dbTransaction))
                     {

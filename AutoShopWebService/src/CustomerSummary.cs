@@ -32,7 +32,7 @@ namespace AutoShopWebService
       internal static CustomerSummary GetNewCustomerSummary()
       {
          // "0000000" is also the id Vendor.SetTaxStatus treats as not linked.
-         return new CustomerSummary() { CustID = "0000000", CustomerName = "Customer not fully configured" };
+         return new CustomerSummary() { CustID = Globals.New7CharObjectId, CustomerName = "Customer not fully configured" };
       }
       internal static CustomerSummary GetInvoiceCustomerSummary()
       {

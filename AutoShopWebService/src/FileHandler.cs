@@ -45,7 +45,7 @@ namespace AutoShopWebService
         {
             // Attachment rows point to a vehicle as "AU" plus its id; the reader constructor
             // strips those two characters again.
-            get { return "AU" + VehicleId; }
+            get { return Globals.VehicleReferencePrefix + VehicleId; }
         }
 
         public string DateAdded { get; set; }
@@ -82,7 +82,7 @@ namespace AutoShopWebService
         }
         public FileHandler(string vehicleId)
         {
-            Ext = "JPG";
+            Ext = Globals.JpgExt;
             VehicleId = vehicleId;
             IsMainVehicleImage = true;
             // Main images are marked with this fixed id instead of an Attachments row id.
@@ -118,7 +118,7 @@ namespace AutoShopWebService
         internal virtual long Save(Stream stream, string duid, Session session)
         {
             // Only 7-character ids other than all zeros are accepted, for every kind of save.
-            if (VehicleId == null || VehicleId.Length != 7 || VehicleId == "0000000") throw new WebFaultException<WinMobileFault>(new WinMobileFault("Cannot save files for vehicle with invalid vehicle id: [" + VehicleId + "]."), HttpStatusCode.BadRequest);
+            if (VehicleId == null || VehicleId.Length != 7 || VehicleId == Globals.New7CharObjectId) throw new WebFaultException<WinMobileFault>(new WinMobileFault("Cannot save files for vehicle with invalid vehicle id: [" + VehicleId + "]."), HttpStatusCode.BadRequest);
 
             if (IsMainVehicleImage)
             {

@@ -255,13 +255,13 @@ namespace AutoShopWebService
                         string[] sectionLines = reader.GetPrivateProfileSection(Globals.MainSectionName);
                         UpdateMainSectionVals(sectionLines);
 
-                        sectionLines = reader.GetPrivateProfileSection("Miscellaneous");
+                        sectionLines = reader.GetPrivateProfileSection(Globals.MiscSectionName);
                         UpdateMiscSectionVals(sectionLines);
 
-                        sectionLines = reader.GetPrivateProfileSection("Shop Pricing");
+                        sectionLines = reader.GetPrivateProfileSection(Globals.PricingSectionName);
                         UpdatePricingSectionVals(sectionLines);
 
-                        sectionLines = reader.GetPrivateProfileSection("Data Settings");
+                        sectionLines = reader.GetPrivateProfileSection(Globals.DataSectionName);
                         UpdateDataSectionVals(sectionLines);
 
                         // MenuPricing is read by key rather than by scanning the section. "yes" in

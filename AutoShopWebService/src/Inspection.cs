@@ -81,7 +81,7 @@ namespace AutoShopWebService
             Date = (string)reader["Description"];
             DateTime dt;
             if(DateTime.TryParse(Date, out dt)){
-                Date = dt.ToString("yyyy-MM-dd HH:mm:ss");
+                Date = dt.ToString(Globals.JsonDateFormat);
             }
             var comments = (string)reader["Comments"];
             var splitArr = comments.Split('|');

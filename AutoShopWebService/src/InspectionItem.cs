@@ -37,9 +37,9 @@ namespace AutoShopWebService {
       // The last argument marks the handler as empty when the icon or picture column is null or
       // "".
       Icon = new InspectionFileHandler(WONumber, ItemNumber, inspectNum, 
-        "JPG", true /*filename*/, true /* isReserved */, string.IsNullOrEmpty(reader["InspectIcon"] as string));
+        Globals.JpgExt, true /*filename*/, true /* isReserved */, string.IsNullOrEmpty(reader["InspectIcon"] as string));
       ItemFile = new InspectionFileHandler(WONumber, ItemNumber, inspectNum,
-        "JPG", false /*filename*/, false /* isReserved */, string.IsNullOrEmpty(reader["InspectPic"] as string));
+        Globals.JpgExt, false /*filename*/, false /* isReserved */, string.IsNullOrEmpty(reader["InspectPic"] as string));
       // Template rows have no Urgency column read, so Status stays 0.
       if (!isTemplate) {
         Status = reader["Urgency"] == DBNull.Value ? 0 : Convert.ToInt32(reader["Urgency"]);

@@ -132,7 +132,7 @@ namespace AutoShopWebService {
       SaveInspection(inspection);
       // The WO number and the inspection number are joined by a single '╕' separator character.
       // Clients split the reply on it, so it must not change.
-      return inspection.WONumber + '╕' + inspection.InspectNum.ToString();
+      return inspection.WONumber + Globals.IdDelimiter + inspection.InspectNum.ToString();
     }
 
     /// <summary>
@@ -212,7 +212,7 @@ namespace AutoShopWebService {
 
     private void CheckIsValidWONumberForNewInspections(string woNumber) {
       // "-1" skips the WO checks entirely, so templates come back without a work order existing.
-      if (woNumber == "-1")
+      if (woNumber == Globals.NewWONumber)
         return; // This must be for setup only.
       WorkOrderDBWorker dbw = new WorkOrderDBWorker();
       WorkOrder wo = dbw.GetWorkOrder(woNumber);

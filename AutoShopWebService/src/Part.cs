@@ -52,7 +52,7 @@ namespace AutoShopWebService
             HazWasteType = reader["HazWasteType"] == DBNull.Value ? 0 : Convert.ToInt32(reader["HazWasteType"]);
             Taxable = (bool)reader["Taxable"];
             // A null supplier is stored as the house value "COMPANY".
-            SuppID = reader["SuppID"] == DBNull.Value ? "COMPANY" : (string)reader["SuppID"];
+            SuppID = reader["SuppID"] == DBNull.Value ? Globals.CompanyVendorId : (string)reader["SuppID"];
             SuggList = reader["SuggList"] == DBNull.Value ? 0 : Convert.ToInt32(reader["SuggList"]);
 
             var skipOneRedundant = false;
@@ -124,7 +124,7 @@ namespace AutoShopWebService
 
         public void SaveNew(Session session, string newWONumber, int newJobId, int position, int hazWasteType, DBContext dbContext, bool isEstimate)
         { //we are creating a part where none existed before
-            session.ValidateAction(1);
+            session.ValidateAction(Globals.WritePermission);
             PrepareForSave();
 
             const string cmdText = "INSERT INTO Parts (OrderNumber,TaskID,PartNo,PartDesc,PartCondition,PartBrand,Quantity,UnitPrice,Cost,HazWaste,Taxable,\r\n" +
@@ -163,7 +163,7 @@ namespace AutoShopWebService
 
         public bool UpdateByPartNumber(Session session, string woNumber, int jobId, int newJobId, Part newPart, int position, DBContext dbContext, bool isEstimate)
         { //the part number can't change, we use it to find the part in the DB
-            session.ValidateAction(1);
+            session.ValidateAction(Globals.WritePermission);
             PrepareForSave();
 
             var cmdText = "UPDATE Parts SET TaskID = ?, PartDesc = ?, PartCondition = ?, Quantity = ?, UnitPrice = ?, Cost = ?, HazWaste = ?, Taxable = ?, SuppID = ?, DeptID = ?, [Position] = ? \r\n" +
@@ -219,7 +219,7 @@ namespace AutoShopWebService
 
         public void Delete(Session session, string woNumber, int jobId, DBContext dbContext, bool isEstimate)
         {
-            session.ValidateAction(3);
+            session.ValidateAction(Globals.DeletePermission);
 
             const string cmdText = "DELETE FROM Parts WHERE OrderNumber = ? AND TaskID = ? AND PartNo = ?";
 

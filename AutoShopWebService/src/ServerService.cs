@@ -28,7 +28,7 @@ namespace AutoShopWebService
         public Dictionary<string, string> Connect(string username, string password, string duid, string appid)
         {
             if (string.IsNullOrEmpty(appid))
-                appid = "MOB";
+                appid = Globals.AppIdMobile;
             var dict = new Dictionary<string, string>();
             bool isTechnician;
             string firstName;

@@ -46,8 +46,8 @@ namespace AutoShopWebService
 
         public override void Save(Session session, string newWONumber, int newJobId, DBContext dbContext, bool isEstimate)
         {
-            // Action code 1 is checked for both inserts and updates; deletes check 3.
-            session.ValidateAction(1);
+            // Write permission is checked for both inserts and updates; deletes check delete permission.
+            session.ValidateAction(Globals.WritePermission);
 
             PrepareInfoForSave();
             // Archive is always written as 0; the placeholders must stay in the same order as the
@@ -81,7 +81,7 @@ namespace AutoShopWebService
         {
             var hasChangedSublet = false;
 
-            session.ValidateAction(1);
+            session.ValidateAction(Globals.WritePermission);
 
             // Throws InvalidCastException if newJob is not a Sublet.
             var newSublet = (Sublet)newJob;
@@ -129,7 +129,7 @@ namespace AutoShopWebService
         /// </summary>
         public override void Delete(Session session, string woNumber, DBContext dbContext, bool isEstimate = false)
         {
-            session.ValidateAction(3);
+            session.ValidateAction(Globals.DeletePermission);
 
             const string cmdStr = "DELETE FROM Subs WHERE OrderNumber = ? AND TaskID = ?";
 

@@ -121,7 +121,7 @@ namespace AutoShopWebService
         /// </summary>
         public static bool IsDateSet(this DateTime? date)
         {
-            return date.HasValue && date.Value != DateTime.ParseExact("12/30/1899 12:00:00 AM", "M/d/yyyy h:m:ss tt", System.Globalization.CultureInfo.InvariantCulture) && date.Value != DateTime.ParseExact("12/1/1899 12:00:00 AM", "M/d/yyyy h:m:ss tt", System.Globalization.CultureInfo.InvariantCulture);
+            return date.HasValue && date.Value != DateTime.ParseExact(Globals.DefaultDate, Globals.DefaultDateFormat, System.Globalization.CultureInfo.InvariantCulture) && date.Value != DateTime.ParseExact(Globals.DefaultDate1, Globals.DefaultDateFormat, System.Globalization.CultureInfo.InvariantCulture);
         }
 
         public static string TruncateString(string input, int maxLength, string className, string fieldName)

@@ -96,7 +96,7 @@ namespace AutoShopWebService
             }
             else
             {
-                this.LastInDate = date.Value.ToString("yyyy-MM-dd HH:mm:ss");
+                this.LastInDate = date.Value.ToString(Globals.JsonDateFormat);
             }
             this.Vin = reader["AutoVIN"] as string;
             this.LicPlate = reader["AutoLicPlate"] as string;
@@ -110,7 +110,7 @@ namespace AutoShopWebService
             {
                 // Sent as month plus two-digit year, e.g. March 2015 gives "0315".
                 // TruncateAndFormatInfo parses this same "MMyy" form back.
-                this.ProdDate = prodDate.Value.ToString("MMyy");
+                this.ProdDate = prodDate.Value.ToString(Globals.JsonProdDateFormat);
             }
             this.Fleet = ((reader["Fleet"] as string) ?? "");
         }
@@ -123,12 +123,12 @@ namespace AutoShopWebService
         public void Save(string woNumber, DBContext dbContext)
         {
             TruncateAndFormatInfo();
-            if (this.VehicleId == "0000000")
+            if (this.VehicleId == Globals.New7CharObjectId)
             {
                 bool customerSaved = false;
                 // A new customer is saved first, so that when this vehicle is inserted it gets the
                 // customer's real id. CanSaveAsNew rejects the "0000000" id.
-                if (Customer.CustomerId == "0000000" && Customer.CanSaveAsNew())
+                if (Customer.CustomerId == Globals.New7CharObjectId && Customer.CanSaveAsNew())
                 {
                     Customer.SaveAsNew(dbContext);
                     customerSaved = true;
@@ -177,9 +177,9 @@ namespace AutoShopWebService
                     autoConn.Open();
                     trans = autoConn.BeginTransaction();
                     dbContext = new DBContext(autoConn, trans);
-                    if (this.VehicleId == "0000000")
+                    if (this.VehicleId == Globals.New7CharObjectId)
                     {
-                        if (Customer.CustomerId == "0000000" && Customer.CanSaveAsNew())
+                        if (Customer.CustomerId == Globals.New7CharObjectId && Customer.CanSaveAsNew())
                         {
                             this.Customer.SaveAsNew(dbContext);
                         }
@@ -290,7 +290,7 @@ namespace AutoShopWebService
         /// </summary>
         private bool CanSaveAsNewFull()
         {
-            return (this.Customer.CustomerId != "0000000" || Customer.CanSaveAsNew()) &&
+            return (this.Customer.CustomerId != Globals.New7CharObjectId || Customer.CanSaveAsNew()) &&
                 !string.IsNullOrEmpty(this.Year) &&
                 !string.IsNullOrEmpty(this.Make) &&
                 !string.IsNullOrEmpty(this.LicPlate);
@@ -298,7 +298,7 @@ namespace AutoShopWebService
 
         private bool CanSaveAsNew()
         {
-            return (this.Customer.CustomerId != "0000000") &&
+            return (this.Customer.CustomerId != Globals.New7CharObjectId) &&
                 !string.IsNullOrEmpty(this.Year) &&
                 !string.IsNullOrEmpty(this.Make) &&
                 !string.IsNullOrEmpty(this.LicPlate);
@@ -313,9 +313,9 @@ namespace AutoShopWebService
             string query;
             // The schema probe runs only for new customers that have an email, since only that
             // insert can include CustEmail.
-            bool premiumAcceptsEmail = Customer.CustomerId == "0000000" && !string.IsNullOrEmpty(Customer.Email) && PremiumAcceptsEmail(dbContext);
+            bool premiumAcceptsEmail = Customer.CustomerId == Globals.New7CharObjectId && !string.IsNullOrEmpty(Customer.Email) && PremiumAcceptsEmail(dbContext);
             //If a new vehicle and a new customer
-            if (this.Customer.CustomerId == "0000000")
+            if (this.Customer.CustomerId == Globals.New7CharObjectId)
             {
                 if (premiumAcceptsEmail)
                 {
@@ -345,8 +345,8 @@ namespace AutoShopWebService
                 cmd.Parameters.AddWithValue("[Year]", this.Year ?? "");
                 cmd.Parameters.AddWithValue("Make", this.Make ?? "");
                 cmd.Parameters.AddWithValue("Model", this.Model ?? "");
-                cmd.Parameters.AddWithValue("ProdDate", String.IsNullOrEmpty(this.ProdDate) ? "12:00:00 AM" : this.ProdDate); //requires not null
-                if (this.Customer.CustomerId == "0000000")
+                cmd.Parameters.AddWithValue("ProdDate", String.IsNullOrEmpty(this.ProdDate) ? Globals.MSAccessDefaultDate : this.ProdDate); //requires not null
+                if (this.Customer.CustomerId == Globals.New7CharObjectId)
                 {
                     cmd.Parameters.AddWithValue("CustName", this.Customer.Name ?? "");
                     cmd.Parameters.AddWithValue("CustAddress1", this.Customer.Address1 ?? "");
@@ -414,7 +414,7 @@ namespace AutoShopWebService
                     cmd.CommandType = CommandType.Text;
                     cmd.Parameters.AddWithValue("AutoLicPlate", this.LicPlate ?? "");
                     cmd.Parameters.AddWithValue("AutoVIN", this.Vin ?? "");
-                    cmd.Parameters.AddWithValue("ProdDate", String.IsNullOrEmpty(this.ProdDate) ? "12:00:00 AM" : this.ProdDate); //requires not null
+                    cmd.Parameters.AddWithValue("ProdDate", String.IsNullOrEmpty(this.ProdDate) ? Globals.MSAccessDefaultDate : this.ProdDate); //requires not null
                     cmd.Parameters.AddWithValue("State", this.State ?? "");
                     cmd.Parameters.AddWithValue("AutoID", this.VehicleId);
                     cmd.ExecuteNonQuery();
@@ -429,7 +429,7 @@ namespace AutoShopWebService
             rollbackCommand.CommandType = CommandType.Text;
             rollbackCommand.Parameters.AddWithValue("AutoLicPlate", licPlate ?? "");
             rollbackCommand.Parameters.AddWithValue("AutoVIN", vin ?? "");
-            rollbackCommand.Parameters.AddWithValue("ProdDate", String.IsNullOrEmpty(prodDate) ? "12:00:00 AM" : prodDate); //requires not null
+            rollbackCommand.Parameters.AddWithValue("ProdDate", String.IsNullOrEmpty(prodDate) ? Globals.MSAccessDefaultDate : prodDate); //requires not null
             rollbackCommand.Parameters.AddWithValue("State", state ?? "");
             rollbackCommand.Parameters.AddWithValue("AutoID", this.VehicleId);
             dbContext.AutoRollbackCommands.Add(rollbackCommand);
@@ -445,11 +445,11 @@ namespace AutoShopWebService
             bool toUpper = GARSAVOIniFile.ToUpper;
             Customer.TruncateAndFormatInfo(toUpper);
             DateTime dt;
-            if (!DateTime.TryParseExact(this.ProdDate, "MMyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out dt))
+            if (!DateTime.TryParseExact(this.ProdDate, Globals.JsonProdDateFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out dt))
             {
                 // Anything that isn't "MMyy", including null or empty, becomes 12/30/1899
                 // midnight.
-                dt = DateTime.ParseExact("12/30/1899 12:00:00 AM", "M/d/yyyy h:m:ss tt", CultureInfo.InvariantCulture);
+                dt = DateTime.ParseExact(Globals.DefaultDate, Globals.DefaultDateFormat, CultureInfo.InvariantCulture);
             }
             this.ProdDate = dt.ToString();
             

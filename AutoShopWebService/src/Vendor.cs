@@ -136,7 +136,7 @@ namespace AutoShopWebService
 		{
 			// A row with a null SuppID or the id "COMPANY" becomes the shop entry instead of being
 			// read column by column.
-			if(reader["SuppID"] == DBNull.Value || (string)reader["SuppID"] == "COMPANY")
+			if(reader["SuppID"] == DBNull.Value || (string)reader["SuppID"] == Globals.CompanyVendorId)
 			{
 				return CompanyAsVendor();
 			}
@@ -252,7 +252,7 @@ namespace AutoShopWebService
          }
          // The result is the two ids joined by '╕'. With no link this is "SUPPID╕" followed by an
          // empty or null CustId.
-         return VendorId + '╕' + CustId;
+         return VendorId + Globals.IdDelimiter + CustId;
       }
 
 		/// <summary>
@@ -307,7 +307,7 @@ namespace AutoShopWebService
             {
                SetTaxStatus(session);
             }
-            return VendorId + '╕' + CustId;
+            return VendorId + Globals.IdDelimiter + CustId;
          }
          else
          {
@@ -329,7 +329,7 @@ namespace AutoShopWebService
          session.ValidateAction(GARSAVORequestCode.ShopSettings);
 
          // Set the customer master record associated with the vendor
-         if(!string.IsNullOrEmpty(CustId) && CustId != "0000000")
+         if(!string.IsNullOrEmpty(CustId) && CustId != Globals.New7CharObjectId)
          {
             // An empty CustId or the placeholder "0000000" (see
             // CustomerSummary.GetNewCustomerSummary) counts as no link and goes to the
@@ -402,7 +402,7 @@ namespace AutoShopWebService
 		internal static Vendor GetVendorById(string suppId)
 		{
          // "COMPANY" never reaches the table.
-         if(suppId == "COMPANY")
+         if(suppId == Globals.CompanyVendorId)
          {
             return CompanyAsVendor();
          }
@@ -587,14 +587,14 @@ namespace AutoShopWebService
       {
          // The fields are separated by '╕': message text, then VendorId, then the customer id
          // found.
-         return "To record the vendor tax status (and track vendor receivables), a vendor is also listed as a customer.  An existing customer in " + city + ", " + state + " with the same name is already in the customer list.  Do you want to link that customer with this vendor?" + '╕' + VendorId + '╕' + custId;
+         return "To record the vendor tax status (and track vendor receivables), a vendor is also listed as a customer.  An existing customer in " + city + ", " + state + " with the same name is already in the customer list.  Do you want to link that customer with this vendor?" + Globals.IdDelimiter + VendorId + Globals.IdDelimiter + custId;
       }
 
       private static Vendor CompanyAsVendor()
       {
          // Only Name and VendorId are set. WarrantyTaxStatus stays at its default of 0, which is
          // taxable.
-         return new Vendor() { Name = GARSAVOIniFile.ShopName, VendorId = "COMPANY" };
+         return new Vendor() { Name = GARSAVOIniFile.ShopName, VendorId = Globals.CompanyVendorId };
       }
    }
 }

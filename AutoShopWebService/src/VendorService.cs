@@ -41,7 +41,7 @@ namespace AutoShopWebService {
       Session session = Session.Validate();
       // The id "0000000" marks a new vendor. Save assigns an id and returns its result; any other
       // id updates the existing record. A null vendor or VendorId throws here.
-      if (vendor.VendorId.Equals("0000000")) {
+      if (vendor.VendorId.Equals(Globals.New7CharObjectId)) {
         // New one. Need to get a new vendor id.
         return vendor.Save(session);
       }
@@ -61,7 +61,7 @@ namespace AutoShopWebService {
       Session session = Session.Validate();
       vendor.SetTaxStatus(session, true);
       // The reply joins VendorId and CustId with '╕'. Clients split on that character.
-      return vendor.VendorId + '╕' + vendor.CustId;
+      return vendor.VendorId + Globals.IdDelimiter + vendor.CustId;
     }
   }
 }

@@ -95,14 +95,14 @@ namespace AutoShopWebService
             this.RepairInstructions = reader["RepairInst"] as string;
             this.Total = reader["Total"] == DBNull.Value ? 0 : Convert.ToDecimal(reader["Total"]);
             DateTime? estWorkOrderDate = reader["EstWODate"] as DateTime?;
-            this.Date = !estWorkOrderDate.HasValue ? String.Empty : estWorkOrderDate.Value.ToString("yyyy-MM-dd HH:mm:ss");
+            this.Date = !estWorkOrderDate.HasValue ? String.Empty : estWorkOrderDate.Value.ToString(Globals.JsonDateFormat);
             this.Status = Int32.Parse((string)reader["Status"]);
             // A status of 0 or less gives "EST", so a negative status also counts as an estimate.
-            this.HistoryItemType = (Status <= WorkOrder.EstimateStatus) ? "EST" : "WO";
+            this.HistoryItemType = (Status <= WorkOrder.EstimateStatus) ? Globals.Estimate : Globals.WorkOrder;
             this._dbFilename = filename;
             // Orders created by SaveAsNew carry "**mobile**" in Recommendations, so only those
             // read back as not yet processed by the server.
-            this.WasProcessedByServer = (reader["Recommendations"] as string ?? "") != "**mobile**";
+            this.WasProcessedByServer = (reader["Recommendations"] as string ?? "") != Globals.ProcessWOTrigger;
         }
 
 
@@ -132,7 +132,7 @@ namespace AutoShopWebService
         {
             session.ValidateAction((int)Session.Action.COMPLETE);
 
-            bool isNew = WONumber == "-1";
+            bool isNew = WONumber == Globals.NewWONumber;
 
             // Line endings are normalised before the insert or update so both paths store CRLF
             // text.

@@ -132,7 +132,7 @@ namespace AutoShopWebService
                 throw new WebFaultException<WinMobileFault>(new WinMobileFault("The work order was not linked to a vehicle."), HttpStatusCode.Forbidden);
             // A vehicle ID of "0000000" is rejected separately from an empty one and is reported
             // as a vehicle that has not been configured yet.
-            if(vehicleId == "0000000")
+            if(vehicleId == Globals.New7CharObjectId)
                 throw new WebFaultException<WinMobileFault>(new WinMobileFault("The linked vehicle has not been configured yet."), HttpStatusCode.Forbidden);
 
             workOrder.PopulateJobs(false);
@@ -203,7 +203,7 @@ namespace AutoShopWebService
             // client can split one string into three fields. The ID values are read after the
             // save, so they reflect whatever the save left on the passed vehicle and customer
             // objects.
-            return SaveWorkOrder(workOrder, vehicle) + '╕' + vehicle.VehicleId + '╕' + vehicle.Customer.CustomerId;
+            return SaveWorkOrder(workOrder, vehicle) + Globals.IdDelimiter + vehicle.VehicleId + Globals.IdDelimiter + vehicle.Customer.CustomerId;
         }
 
         /// <summary>
@@ -262,7 +262,7 @@ namespace AutoShopWebService
             
             // An empty vehicle ID or "0000000" returns an empty list without querying the
             // database.
-            if (string.IsNullOrEmpty(vehicleId) || vehicleId == "0000000")
+            if (string.IsNullOrEmpty(vehicleId) || vehicleId == Globals.New7CharObjectId)
                 return previousJobs;
             
             // A missing jobType defaults to tasks. Any value containing "Task" selects tasks, and
@@ -310,12 +310,12 @@ namespace AutoShopWebService
         private string SaveWO(WorkOrder workOrder, Vehicle vehicle)
         {
             Session session = Session.Validate();
-            // The session must be allowed action 1 before any lock check or save runs.
-            session.ValidateAction(1);
+            // The session must have write permission before any lock check or save runs.
+            session.ValidateAction(Globals.WritePermission);
 
             // A WONumber of "-1" skips the lock check, so a record with that number is saved
             // without a held lock.
-            if (workOrder.WONumber != "-1")
+            if (workOrder.WONumber != Globals.NewWONumber)
                 workOrder.VerifyLock(session);
             
             //Determine metrics being logged.

@@ -44,7 +44,7 @@ namespace AutoShopWebService
             DateTime? dateValue = reader["EstWODate"] as DateTime?;
             // A null or non-date EstWODate gives an empty string. Otherwise the format is e.g.
             // "2013-02-20 00:00:00".
-            Date = (dateValue == null) ? string.Empty : ((DateTime) dateValue).ToString("yyyy-MM-dd HH:mm:ss");
+            Date = (dateValue == null) ? string.Empty : ((DateTime) dateValue).ToString(Globals.JsonDateFormat);
             AutoID = (string) reader["AutoID"];
             CustID = (string) reader["CustID"];
 
@@ -64,14 +64,14 @@ namespace AutoShopWebService
         private void SetStatusLineAndHistoryType(OleDbDataReader reader)
         {
             // Default type is WO; only status "0" changes it to EST.
-            this.HistoryItemType = "WO";
+            this.HistoryItemType = Globals.WorkOrder;
             string historyType = (string)reader["Status"];
             // Status codes run 0 estimate, 1 not started or scheduled, 2 started, 3 completed, 4
             // paid. Any other code leaves StatusLine null.
             if (historyType == "0")
             {
                 StatusLine = "Estimate";
-                HistoryItemType = "EST";
+                HistoryItemType = Globals.Estimate;
             }
             else
             if (historyType == "1")
@@ -83,7 +83,7 @@ namespace AutoShopWebService
                 }
                 else
                 {
-                    StatusLine = "Scheduled: " + ((DateTime)startDate).ToString("MM/dd/yy");
+                    StatusLine = "Scheduled: " + ((DateTime)startDate).ToString(Globals.DateFormat_WOList);
                 }
             }
             else
@@ -98,12 +98,12 @@ namespace AutoShopWebService
                     DateTime? promiseDate = (reader["PromisedDate"] as DateTime?);
                     if (Utils.IsDateSet(promiseDate))
                     {
-                        StatusLine += " " + ((DateTime)promiseDate).ToString("MM/dd/yy");
+                        StatusLine += " " + ((DateTime)promiseDate).ToString(Globals.DateFormat_WOList);
                     } 
                 }
                 else
                 {
-                    StatusLine = "Scheduled: " + ((DateTime) startDate).ToString("MM/dd/yy");
+                    StatusLine = "Scheduled: " + ((DateTime) startDate).ToString(Globals.DateFormat_WOList);
                 }
             }
             else
@@ -113,7 +113,7 @@ namespace AutoShopWebService
                 DateTime? completeDate = (reader["CompleteDate"] as DateTime?);
                 if (Utils.IsDateSet(completeDate))
                 {
-                    StatusLine += " " + ((DateTime) completeDate).ToString("MM/dd/yy");
+                    StatusLine += " " + ((DateTime) completeDate).ToString(Globals.DateFormat_WOList);
                 }
             }
             else
@@ -144,7 +144,7 @@ namespace AutoShopWebService
                         StatusLine = "Paid:";
                         if (Utils.IsDateSet(paidDate))
                         {
-                            StatusLine = "Paid: " + ((DateTime)paidDate).ToString("MM/dd/yy");
+                            StatusLine = "Paid: " + ((DateTime)paidDate).ToString(Globals.DateFormat_WOList);
                         }
                     }
                 }
