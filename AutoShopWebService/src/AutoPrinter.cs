@@ -259,7 +259,6 @@ namespace AutoShopWebService
         /// </summary>
         private static string GetDayCode()
         {
-            DateTime datDate = DateTime.Now;
             float fRandVal;
             int intCode;
             char[] arrVals;
@@ -267,7 +266,7 @@ namespace AutoShopWebService
 
             float fDays = ts.Days;
 
-            fRandVal = (float)Microsoft.VisualBasic.VBMath.Rnd(-fDays);
+            fRandVal = Microsoft.VisualBasic.VBMath.Rnd(-fDays);
             fRandVal = 8998 * fRandVal;
             intCode = Convert.ToInt32(fRandVal);
             intCode = intCode + 1001;
@@ -281,8 +280,7 @@ namespace AutoShopWebService
             }
 
             // Digits are reordered as 2,0,3,1. For example, 4567 becomes "6475".
-            String txt = arrVals[2].ToString() + arrVals[0].ToString() + arrVals[3].ToString() + arrVals[1].ToString();
-            return txt;
+            return arrVals[2].ToString() + arrVals[0].ToString() + arrVals[3].ToString() + arrVals[1].ToString();
         }
         #endregion DayCode
         #endregion Static methods

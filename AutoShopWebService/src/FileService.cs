@@ -45,7 +45,7 @@ namespace AutoShopWebService
                     UriTemplate = "filesbyvehicle")]
         public List<FileHandler> GetFileListByVehicle(string vehicleId)
         {
-            Session session = Session.Validate();
+            Session.Validate();
 
             List<FileHandler> fhs = new List<FileHandler>();
             if (Vehicle.VehicleHasMainImage(vehicleId))

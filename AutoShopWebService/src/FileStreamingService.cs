@@ -112,8 +112,7 @@ namespace AutoShopWebService
                     stream.ReadByte(); //Skip the 'desktop client' byte
                 }
                 ms.Position = 0;
-                FileHandler fileHandler = (FileHandler)ser.ReadObject(ms);
-                return fileHandler;
+                return (FileHandler)ser.ReadObject(ms);
             }
         }
 

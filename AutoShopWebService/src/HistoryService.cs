@@ -24,7 +24,7 @@ namespace AutoShopWebService
                     UriTemplate = "history")]
         public List<HistoryItem> GetHistory(string vehicleId)
         {
-            Session session = Session.Validate();
+            Session.Validate();
 
             List<HistoryItem> historySummary = new List<HistoryItem>();
             if (String.IsNullOrEmpty(vehicleId) || vehicleId == Globals.New7CharObjectId)

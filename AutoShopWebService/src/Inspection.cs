@@ -165,7 +165,7 @@ namespace AutoShopWebService
             // for users without edit rights.
             bool dbHasInspectNum = DBHasInspectNum(dbContext.WOConn, dbContext.WOTrans);
 
-            session.ValidateAction((int)SecurityCodes.EditWO);
+            session.ValidateAction(SecurityCodes.EditWO);
 
             if (WasDeleted)
             {
@@ -201,7 +201,7 @@ namespace AutoShopWebService
         /// </summary>
         internal void Delete(Session session, DBContext dbContext, bool dbHasInspectNum, bool deleteFiles = true)
         {
-            session.ValidateAction((int)SecurityCodes.EditWO);
+            session.ValidateAction(SecurityCodes.EditWO);
 
             // before we delete the db rows lets delete any file based items
             foreach (var inspFile in Items.Select(f=>f.ItemFile).Where(f=> deleteFiles && !string.IsNullOrEmpty(f.Filename)))
@@ -549,7 +549,7 @@ namespace AutoShopWebService
         /// </summary>
         public static List<Inspection> GetLinkedWOInspections(string woNumber, Session session)
         {
-            session.ValidateAction((int)SecurityCodes.ViewWO);
+            session.ValidateAction(SecurityCodes.ViewWO);
 
 			if(string.IsNullOrEmpty(woNumber)){
 				return new List<Inspection>();
@@ -618,7 +618,7 @@ namespace AutoShopWebService
         /// </summary>
         public static List<Inspection> GetLinkedVehicleInspections(string vehicleId, Session session)
         {
-            session.ValidateAction((int)SecurityCodes.ViewWO);
+            session.ValidateAction(SecurityCodes.ViewWO);
 			
 			if(string.IsNullOrEmpty(vehicleId)){
 				return null;
@@ -661,7 +661,7 @@ namespace AutoShopWebService
         /// </summary>
         public static Inspection GetLinkedWOInspection(string woNumber, int inspectNum, Session session)
         {
-            session.ValidateAction((int)SecurityCodes.ViewWO);
+            session.ValidateAction(SecurityCodes.ViewWO);
 
 			if(string.IsNullOrEmpty(woNumber) || inspectNum < 1){
 				return null;
@@ -741,7 +741,7 @@ namespace AutoShopWebService
         /// </summary>
         internal static void DeleteInspection(string woNumber, Session session)
         {
-            session.ValidateAction((int)SecurityCodes.EditWO);
+            session.ValidateAction(SecurityCodes.EditWO);
 
             var insps = GetLinkedWOInspections(woNumber, session);
             if (insps == null || insps.Count == 0) return;
@@ -755,7 +755,7 @@ namespace AutoShopWebService
 
         internal static void DeleteInspection(string woNumber, int inspectNum, Session session)
         {
-            session.ValidateAction((int)SecurityCodes.EditWO);
+            session.ValidateAction(SecurityCodes.EditWO);
 
             var inspection = GetLinkedWOInspection(woNumber, inspectNum, session);
             if (inspection == null) return;

@@ -1,7 +1,6 @@
 using log4net;
 using log4net.Appender;
 using log4net.Layout;
-using log4net.Repository;
 using log4net.Repository.Hierarchy;
 using System;
 
@@ -50,7 +49,7 @@ namespace AutoShopWebService
             // keeping 5 backups.
             hierarchy.Root.Level = log4net.Core.Level.All;
 
-            ((LoggerRepositorySkeleton)hierarchy).Configured = true;
+            hierarchy.Configured = true;
         }
     }
 }

@@ -27,7 +27,7 @@ namespace AutoShopWebService
                     UriTemplate = "vehicles")]
         public List<Vehicle> GetVehicles(string vin, string licPlate, string name, string phone, string fleet)
         {
-            Session session = Session.Validate();
+            Session.Validate();
             
             VehicleDBWorker dbWorker = new VehicleDBWorker();
 
@@ -43,7 +43,7 @@ namespace AutoShopWebService
                     UriTemplate = "year")]
         public List<string> GetVehicleYears()
         {
-            Session session = Session.Validate();
+            Session.Validate();
 
             string strSQL = "SELECT DISTINCT YEAR FROM Vehicles_List WHERE VTYPE = 0";
             using (OleDbCommand cmd = new OleDbCommand(strSQL))
@@ -59,7 +59,7 @@ namespace AutoShopWebService
                     UriTemplate = "make")]
         public List<string> GetVehicleMakes(string year)
         {
-            Session session = Session.Validate();
+            Session.Validate();
 
             string strSQL = "SELECT DISTINCT MAKE FROM Vehicles_List WHERE VTYPE = 0 AND YEAR = ?";
             using (OleDbCommand cmd = new OleDbCommand(strSQL))
@@ -75,7 +75,7 @@ namespace AutoShopWebService
                     UriTemplate = "models")]
         public List<string> GetVehicleModels(string year, string make)
         {
-            Session session = Session.Validate();
+            Session.Validate();
 
             string strSQL = "SELECT DISTINCT MODEL FROM Vehicles_List WHERE VTYPE = 0 AND YEAR = ? AND MAKE = ?";
             using (OleDbCommand cmd = new OleDbCommand(strSQL))
@@ -92,7 +92,7 @@ namespace AutoShopWebService
                     UriTemplate = "customers")]
         public List<Customer> GetCustomers(string name)
         {
-            Session session = Session.Validate();
+            Session.Validate();
 
             List<Customer> customers = new List<Customer>();
             if (string.IsNullOrEmpty(name))
@@ -130,7 +130,7 @@ namespace AutoShopWebService
                     UriTemplate = "allowvindecode" )]
         public int AllowVinDecode()
         {
-            Session session = Session.Validate();
+            Session.Validate();
             return (int)ServerService.ShouldAllowCarfax();
         }
 
@@ -140,7 +140,7 @@ namespace AutoShopWebService
                     UriTemplate = "citiesstatezip")]
         public List<string> GetCitiesState(string zip)
         {
-            Session session = Session.Validate();
+            Session.Validate();
 
             List<string> results = new List<string>();
             if (!GARSAVOCmdLine.AllowCityStateLookup)
@@ -202,7 +202,7 @@ namespace AutoShopWebService
                     UriTemplate = "vehicleupload" )]
         public string UploadVehicle(Vehicle vehicle)
         {
-            Session session = Session.Validate();
+            Session.Validate();
             return vehicle.Save() + Globals.IdDelimiter + vehicle.Customer.CustomerId;
         }
 

@@ -130,7 +130,7 @@ namespace AutoShopWebService
         /// </summary>
         public string Save(Session session, Vehicle vehicle, DBContext dbContext)
         {
-            session.ValidateAction((int)Session.Action.COMPLETE);
+            session.ValidateAction(Session.Action.COMPLETE);
 
             bool isNew = WONumber == Globals.NewWONumber;
 

@@ -163,11 +163,9 @@ namespace AutoShopWebService
             UriTemplate = "openwolist")]
         public List<WorkOrderSummary> GetOpenWorkOrderList(WOListOptions options)
         {
-            Session session = Session.Validate();
+            Session.Validate();
             WorkOrderDBWorker dataWorker = new WorkOrderDBWorker();
-            List<WorkOrderSummary> summaries = dataWorker.GetOpenWorkOrdersList(options);
-            
-            return summaries;
+            return dataWorker.GetOpenWorkOrdersList(options);
         }
 
         /// <summary>
@@ -219,7 +217,7 @@ namespace AutoShopWebService
             UriTemplate = "stdtasks")]
         public List<Job> GetStandardTasks(string description, string priceType)
         {
-            Session session = Session.Validate();
+            Session.Validate();
 
             TaskDataWorker dataWorker = new TaskDataWorker();
             return dataWorker.GetStandardTasks(description, priceType);
@@ -237,7 +235,7 @@ namespace AutoShopWebService
             UriTemplate = "stdsublets")]
         public List<Job> GetStandardSublets(string description)
         {
-            Session session = Session.Validate();
+            Session.Validate();
 
             TaskDataWorker dataWorker = new TaskDataWorker();
             return dataWorker.GetStandardSublets(description);
@@ -256,7 +254,7 @@ namespace AutoShopWebService
             UriTemplate = "woestjobs")]
         public List<Job> GetWOEstJobs(string vehicleId, string jobType)
         {
-            Session session = Session.Validate();
+            Session.Validate();
                     
             List<Job> previousJobs = new List<Job>();
             

@@ -26,7 +26,6 @@ namespace DalroVik
         /// </summary>
         internal static int SetPathInWebConfig(string garsavoMainPath)
         {
-            int nresult;
             if (File.Exists("ServerFiles\\web.config"))
             {
                 XmlDocument xmlDoc = new XmlDocument();
@@ -47,18 +46,14 @@ namespace DalroVik
                             // The file is saved only after a match, so web.config is never
                             // rewritten when the key is absent.
                             xmlDoc.Save("ServerFiles\\web.config");
-
-                            nresult = 0;
-                            return nresult;
+                            return 0;
                         }
                     }
                 }
-                nresult = 1;
-                return nresult;
-            } ;
+                return 1;
+            }
 
-            nresult = 4;
-            return nresult;
+            return 4;
         }
 
         /// <summary>
@@ -66,7 +61,6 @@ namespace DalroVik
         /// </summary>
         internal static string GetPathFromWebConfig(bool silently)
         {
-            string path;
             if (File.Exists("ServerFiles\\web.config"))
             {
                 XmlDocument xmlDoc = new XmlDocument();
@@ -79,8 +73,7 @@ namespace DalroVik
                     {
                         if (childElement.GetAttribute("key") == "DataPath")
                         {
-                            path = childElement.GetAttribute("value");
-                            return path;
+                            return childElement.GetAttribute("value");
                         }
                     }
                 }
@@ -95,7 +88,7 @@ namespace DalroVik
                     return "";
                 }
                 else throw new IOException("Web.config not found");
-            };
+            }
 
         }
         internal static List<IPConfig> GetLocalIPs()
