@@ -145,8 +145,8 @@ namespace AutoShopWebService
                     City = City.ToUpper();
                 else
                 {
-                    TextInfo myTI = new CultureInfo("en-US", false).TextInfo;
-                    City = myTI.ToTitleCase(City.ToLower());
+                    TextInfo textInfo = new CultureInfo("en-US", false).TextInfo;
+                    City = textInfo.ToTitleCase(City.ToLower());
                 }
             }
             if (Email != null && Email.Length > 50)
@@ -267,13 +267,13 @@ namespace AutoShopWebService
             }
         }
 
-        private static int GetIdPostfix(string tmp, DBContext dbContext)
+        private static int GetIdPostfix(string prefix, DBContext dbContext)
         {
             string sql = "SELECT CustID FROM Customer WHERE CustID LIKE ? order by CustID desc";
             using (OleDbCommand cmd = new OleDbCommand(sql, dbContext.AutoConn, dbContext.AutoTrans))
             {
                 cmd.CommandType = System.Data.CommandType.Text;
-                cmd.Parameters.AddWithValue("CustID", tmp + "%");
+                cmd.Parameters.AddWithValue("CustID", prefix + "%");
                 using (OleDbDataReader dataReader = cmd.ExecuteReader())
                 {
                     while (dataReader.Read())

@@ -35,7 +35,7 @@ namespace AutoShopWebService
         public const string DefaultDateFormat = "M/d/yyyy h:m:ss tt";
         public const string DefaultDate = "12/30/1899 12:00:00 AM";
         // This is the older default date used by ixdeRa and must also be rejected as a blank date.
-        public const string DefaultDate1 = "12/1/1899 12:00:00 AM";
+        public const string OldDefaultDate = "12/1/1899 12:00:00 AM";
         public const string MSAccessDefaultDate = "12:00:00 AM";
 
         // File Extensions

@@ -480,8 +480,8 @@ namespace AutoShopWebService
             int woNum;
             if (Int32.TryParse(WONumber, out woNum))
             {
-                var woService = new WorkOrderDBWorker();
-                var wo = woService.GetWorkOrder(WONumber);
+                var woWorker = new WorkOrderDBWorker();
+                var wo = woWorker.GetWorkOrder(WONumber);
                 if (wo != null)
                 {
                     // The compare is ordinal text, so for example status "10" sorts before "4" and

@@ -135,8 +135,8 @@ namespace AutoShopWebService
 
         private bool GetDBHasInspectNum(OleDbConnection conn)
         {
-            string sgl = "SELECT TOP 1 * FROM Inspection";
-            using (OleDbCommand cmd = new OleDbCommand(sgl, conn))
+            string sql = "SELECT TOP 1 * FROM Inspection";
+            using (OleDbCommand cmd = new OleDbCommand(sql, conn))
             {
                 using(OleDbDataReader reader = cmd.ExecuteReader())
                 {

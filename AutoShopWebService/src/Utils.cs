@@ -121,7 +121,7 @@ namespace AutoShopWebService
         /// </summary>
         public static bool IsDateSet(this DateTime? date)
         {
-            return date.HasValue && date.Value != DateTime.ParseExact(Globals.DefaultDate, Globals.DefaultDateFormat, System.Globalization.CultureInfo.InvariantCulture) && date.Value != DateTime.ParseExact(Globals.DefaultDate1, Globals.DefaultDateFormat, System.Globalization.CultureInfo.InvariantCulture);
+            return date.HasValue && date.Value != DateTime.ParseExact(Globals.DefaultDate, Globals.DefaultDateFormat, System.Globalization.CultureInfo.InvariantCulture) && date.Value != DateTime.ParseExact(Globals.OldDefaultDate, Globals.DefaultDateFormat, System.Globalization.CultureInfo.InvariantCulture);
         }
 
         public static string TruncateString(string input, int maxLength, string className, string fieldName)

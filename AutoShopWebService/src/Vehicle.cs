@@ -245,21 +245,21 @@ namespace AutoShopWebService
         /// </summary>
         private void CreateNewAutoID(DBContext dbContext)
         {
-            string tmp = LicPlate.ToUpper();
-            if (tmp == "?")
+            string seed = LicPlate.ToUpper();
+            if (seed == "?")
             {
-                tmp = Utils.ran.Next(9999).ToString();
+                seed = Utils.ran.Next(9999).ToString();
             }
-            VehicleId = Utils.GetNew7CharId(dbContext, tmp, GetIdPostfix);
+            VehicleId = Utils.GetNew7CharId(dbContext, seed, GetIdPostfix);
         }
 
         /// <summary>
-        /// Returns one more than the highest numeric postfix among ids that start with tmp, or 1 if
+        /// Returns one more than the highest numeric postfix among ids that start with prefix, or 1 if
         /// there are none. The postfix is read from character 4 onward, so this assumes a
         /// 4-character prefix. Rows whose postfix is not numeric are skipped while scanning down
         /// the sorted list.
         /// </summary>
-        private int GetIdPostfix(string tmp, DBContext dbContext)
+        private int GetIdPostfix(string prefix, DBContext dbContext)
         {
             // get what the postfix on the id should be            
             int newNumber = 1;
@@ -267,7 +267,7 @@ namespace AutoShopWebService
             using (OleDbCommand cmd = new OleDbCommand(query, dbContext.AutoConn, dbContext.AutoTrans))
             {
                 cmd.CommandType = CommandType.Text;
-                cmd.Parameters.AddWithValue("AutoID", tmp + "%");
+                cmd.Parameters.AddWithValue("AutoID", prefix + "%");
                 using (OleDbDataReader reader = cmd.ExecuteReader())
                 {
                     while (reader.Read())

@@ -503,17 +503,17 @@ namespace AutoShopWebService
       private string GetNewSuppId(DBContext dbContext)
       {
          // this is the prefix for the ID
-         string tmp = Name.ToUpper();
+         string seed = Name.ToUpper();
 
          // GetIdPostfix is the callback GetNew7CharId uses to number ids sharing a prefix.
-         return Utils.GetNew7CharId(dbContext, tmp, GetIdPostfix);
+         return Utils.GetNew7CharId(dbContext, seed, GetIdPostfix);
       }
 
 		/// <summary>
 		/// Method is a helper method for GetNew7CharId.  Attempts to find matching prefixes, 
 		/// and assigns the postfix as instructed in the spec. 
 		/// </summary>
-      private int GetIdPostfix(string tmp, DBContext dbContext)
+      private int GetIdPostfix(string prefix, DBContext dbContext)
       {
          // Ids are read in descending order and the first one whose tail from index 4 parses wins.
          // For example, "ABCD012" gives 12 and returns 13. If nothing matches or parses, the
@@ -523,7 +523,7 @@ namespace AutoShopWebService
          using(OleDbCommand cmd = new OleDbCommand(cmdText, dbContext.ShopConn, dbContext.ShopTrans))
          {
             cmd.CommandType = System.Data.CommandType.Text;
-            cmd.Parameters.AddWithValue("SuppID", tmp + "%");
+            cmd.Parameters.AddWithValue("SuppID", prefix + "%");
             using(OleDbDataReader reader = cmd.ExecuteReader())
             {
                //use the first one found
@@ -547,16 +547,16 @@ namespace AutoShopWebService
       /// </summary>
       private int ParseWarrantyTaxStatus(string taxable)
       {
-         int wvs;
-         if(!int.TryParse(taxable, out wvs))
+         int taxStatus;
+         if(!int.TryParse(taxable, out taxStatus))
          {
-            wvs = WARRANTY_STATUS_NOT_SPECIFIED;
+            taxStatus = WARRANTY_STATUS_NOT_SPECIFIED;
          }
-         if(wvs > WARRANTY_STATUS_NOT_SPECIFIED || wvs < WARRANTY_STATUS_TAXABLE)
+         if(taxStatus > WARRANTY_STATUS_NOT_SPECIFIED || taxStatus < WARRANTY_STATUS_TAXABLE)
          {
-            wvs = WARRANTY_STATUS_NOT_SPECIFIED;
+            taxStatus = WARRANTY_STATUS_NOT_SPECIFIED;
          }
-         return wvs;
+         return taxStatus;
       }
 
       /// <summary>

@@ -590,7 +590,7 @@ namespace AutoShopWebService
                 string current = GetCurrentLockFileText(lockFilePath);
                 string ours = GetOurLockFileText(session);
                 if(!current.Equals(ours))
-                    throw new WebFaultException<WinMobileFault>(new WinMobileFault(GetLostLockExeptionText(current)), HttpStatusCode.Conflict);
+                    throw new WebFaultException<WinMobileFault>(new WinMobileFault(GetLostLockExceptionText(current)), HttpStatusCode.Conflict);
             }
             else
             {
@@ -598,7 +598,7 @@ namespace AutoShopWebService
             }
         }
 
-        private string GetLostLockExeptionText(string cur)
+        private string GetLostLockExceptionText(string cur)
         {
             var curArr = cur.Split(LockFileDelimiter);
             // Assumes the lock text has a delimiter; text without one makes curArr[1] throw.

@@ -176,17 +176,17 @@ namespace DalroVik
                 WriteMobileServerFile(filePath, iplist[0]);
         }
 
-        internal static void WriteMobileServerFile(string filePath, IPConfig _ipConfig)
+        internal static void WriteMobileServerFile(string filePath, IPConfig ipConfig)
 
         {
-            if (_ipConfig == null)
+            if (ipConfig == null)
                 return;
 
-            if (string.IsNullOrEmpty(_ipConfig.Address))
+            if (string.IsNullOrEmpty(ipConfig.Address))
                 return;
 
             string mobileServerPath = Path.Combine(filePath, "Mobile.Server");
-            string serverData = Environment.MachineName + ":" + _ipConfig.Address;
+            string serverData = Environment.MachineName + ":" + ipConfig.Address;
             bool needOverwrite = false;
             if (File.Exists(mobileServerPath))
             {
